@@ -25,9 +25,19 @@ namespace DrabeDex
             return result is bool loaded && loaded;
         }
 
+        /// <summary>
+        /// The PNG bytes of a readable texture, through EncodeToPNG found the same way as
+        /// LoadImage; null when that method cannot be found.
+        /// </summary>
+        internal static byte[] EncodePng(Texture2D texture)
+        {
+            return EncodeToPng?.Invoke(null, new object[] { texture }) as byte[];
+        }
+
         private const int Cell = 128;
         private const int Columns = 4;
         private static readonly MethodInfo LoadImage = Type.GetType("UnityEngine.ImageConversion, UnityEngine.ImageConversionModule")?.GetMethod("LoadImage", new Type[] { typeof(Texture2D), typeof(byte[]) });
+        private static readonly MethodInfo EncodeToPng = Type.GetType("UnityEngine.ImageConversion, UnityEngine.ImageConversionModule")?.GetMethod("EncodeToPNG", new Type[] { typeof(Texture2D) });
 
         private readonly Assembly _assembly;
         private readonly string _resource;

@@ -38,7 +38,7 @@ namespace NorroVia
 		/// </summary>
 		static ConfigEntry<string> _worlds;
 		static ConfigEntry<float> _radius, _edge, _height, _centerX, _centerZ, _flySpeed, _flyRunSpeed;
-		static ConfigEntry<bool> _fly, _through, _god, _noCost, _tools, _hammer, _noEnemies, _noAnimals, _noTrees, _noGrass, _onlyTemple, _alwaysDay, _noRain, _noFog;
+		static ConfigEntry<bool> _fly, _through, _god, _noCost, _tools, _hammer, _noEnemies, _noAnimals, _noTrees, _noGrass, _onlyTemple, _alwaysDay, _noFog;
 		/// <summary>
 		/// The noclip state last applied; Noclip acts only when the wanted state differs from this.
 		/// </summary>
@@ -129,7 +129,7 @@ namespace NorroVia
 			_timeOfDay = Config.Bind("4 - Weather", "Time of day", 0.5f, new ConfigDescription("The time it stands still at: 0 midnight, 0.25 sunrise (6:00), 0.5 noon, 0.75 sunset (18:00); it is night before about 0.22 and after about 0.78. Changes at once; Page Up / Page Down move it an hour.", new AcceptableValueRange<float>(0, 1)));
 			_laterKey = Config.Bind("4 - Weather", "Later key", new KeyboardShortcut(KeyCode.PageUp), "One hour later (also switches Always day on, so the time stays there).");
 			_earlierKey = Config.Bind("4 - Weather", "Earlier key", new KeyboardShortcut(KeyCode.PageDown), "One hour earlier (also switches Always day on).");
-			_noRain = Config.Bind("4 - Weather", "No rain", true, "Always clear weather: no rain, storms or snow.");
+			Weather.Bind(Config, "4 - Weather");
 			_noFog = Config.Bind("4 - Weather", "No fog", true, "No fog at all, so you see to the horizon.");
 
 			// An assembly loaded from bytes has an empty Location, which is how a live reload is
@@ -162,6 +162,7 @@ namespace NorroVia
 			WoodSwap.Bind(Config, Logger);
 			WoodSwap.Register();
 			gameObject.AddComponent<WoodSwap>();
+			PieceIndex.Patch(harmony);
 			Schematics.Bind(Config, Logger);
 			Schematics.Register();
 			gameObject.AddComponent<Schematics>();
@@ -586,17 +587,18 @@ namespace NorroVia
 					env.m_debugTimeOfDay = false;
 					_heldTime = false;
 				}
-				if (_noRain.Value)
+				var weather = Weather.Wanted(env);
+				if (weather != null)
 				{
-					// The environment is forced again only if it is not already "Clear".
-					if (env.m_forceEnv != "Clear")
-						env.SetForceEnvironment("Clear");
+					// The environment is forced again only if it is not already the wanted one.
+					if (env.m_forceEnv != weather)
+						env.SetForceEnvironment(weather);
 					_heldWeather = true;
 				}
 				else if (_heldWeather)
 				{
-					// An empty name clears the forced environment; this runs once, after No rain
-					// is switched off.
+					// An empty name clears the forced environment; this runs once, after the
+					// weather turns Natural.
 					env.SetForceEnvironment("");
 					_heldWeather = false;
 				}
