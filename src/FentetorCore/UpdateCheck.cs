@@ -46,7 +46,7 @@ namespace FentetorCore
             if (latest == null || !Version.TryParse(version, out var mine))
             {
                 // Reading the exception also keeps it from being reported as unobserved.
-                var why = ask.Exception?.GetBaseException().Message ?? "no version in the answer";
+                var why = ask.IsCanceled ? "no answer in time" : ask.Exception?.GetBaseException().Message ?? "no version in the answer";
                 log?.LogInfo("Update check for " + displayName + " failed: " + why);
                 yield break;
             }

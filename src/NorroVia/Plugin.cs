@@ -197,16 +197,16 @@ namespace NorroVia
 		void OnDestroy() { _harmony?.UnpatchSelf(); }
 
 		// A copied install leaves the old MonoBehaviours on the (persistent) manager object;
-		// both copies' Updates would run at once. Only copies with the same namespace: some
-		// other plugin's own monobehaviour must stay.
+		// both copies' Updates would run at once. Only copies of this assembly (NorroVia and
+		// DrabeDex): some other plugin's own monobehaviour must stay.
 		void RemoveEarlierCopies()
 		{
-			// The persistent manager object holds every plugin's components, so only those in this
-			// namespace but from another assembly are destroyed.
+			// The persistent manager object holds every plugin's components, so only those of an
+			// assembly with this one's name but another copy of it are destroyed.
 			var manager = BepInEx.Bootstrap.Chainloader.ManagerObject;
 			if (manager == null) return;
 			foreach (var behaviour in manager.GetComponents<MonoBehaviour>())
-				if (behaviour != null && behaviour.GetType().Namespace == typeof(Plugin).Namespace
+				if (behaviour != null && behaviour.GetType().Assembly.FullName == typeof(Plugin).Assembly.FullName
 					&& behaviour.GetType().Assembly != typeof(Plugin).Assembly)
 				{
 					Logger.LogInfo("Removed the earlier copy's " + behaviour.GetType().Name);

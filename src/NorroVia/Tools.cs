@@ -60,14 +60,7 @@ namespace NorroVia
                 return true;
             }
             __result = false;
-            try
-            {
-                tool.Click(__instance);
-            }
-            catch (Exception e)
-            {
-                Log?.LogError("Tool " + tool.Id + ": " + e);
-            }
+            tool.Click(__instance);
             return false;
         }
 
@@ -82,7 +75,7 @@ namespace NorroVia
             bool changed = false;
             foreach (Tool tool in All)
             {
-                bool wanted = creative && Enabled(tool);
+                bool wanted = creative && tool.Enabled();
                 if (wanted && tool.Prefab == null)
                 {
                     tool.Prefab = Make(tool);
@@ -110,20 +103,13 @@ namespace NorroVia
             }
         }
 
-        /// <summary>
-        /// A setting that throws counts as off, so one broken tool does not stop the others.
-        /// </summary>
-        static bool Enabled(Tool tool)
+        // A copy loaded over this one registers its own tools: these leave the table and the list.
+        void OnDestroy()
         {
-            try
-            {
-                return tool.Enabled();
-            }
-            catch (Exception e)
-            {
-                Log?.LogWarning("Tool " + tool.Id + ": " + e.Message);
-                return false;
-            }
+            PieceTable table = ObjectDB.instance?.GetItemPrefab("Hammer")?.GetComponent<ItemDrop>()?.m_itemData?.m_shared?.m_buildPieces;
+            foreach (Tool tool in All)
+                if (tool.Prefab != null) table?.m_pieces.Remove(tool.Prefab);
+            All.Clear();
         }
 
         static GameObject Make(Tool tool)

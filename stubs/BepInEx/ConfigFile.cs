@@ -53,7 +53,6 @@ namespace BepInEx.Configuration
 
         public AcceptableValueRange(T minValue, T maxValue) : base(typeof(T))
         {
-            if (maxValue.CompareTo(minValue) < 0) throw new ArgumentException("maxValue below minValue");
             MinValue = minValue;
             MaxValue = maxValue;
         }
@@ -158,10 +157,7 @@ namespace BepInEx.Configuration
         }
 
         public ConfigEntryBase this[ConfigDefinition key] { get { return _entries[key]; } }
-        public ConfigEntryBase this[string section, string key] { get { return this[new ConfigDefinition(section, key)]; } }
         public ICollection<ConfigDefinition> Keys { get { return _entries.Keys; } }
-        public int Count { get { return _entries.Count; } }
-        public bool ContainsKey(ConfigDefinition key) { return _entries.ContainsKey(key); }
         public IEnumerator<KeyValuePair<ConfigDefinition, ConfigEntryBase>> GetEnumerator() { return _entries.GetEnumerator(); }
         IEnumerator IEnumerable.GetEnumerator() { return GetEnumerator(); }
 

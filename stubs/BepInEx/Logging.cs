@@ -31,7 +31,6 @@ namespace BepInEx.Logging
             Logger.Write(string.Format("[{0,-7}:{1}] {2}", level, SourceName, data));
         }
 
-        public void LogFatal(object data) { Log(LogLevel.Fatal, data); }
         public void LogError(object data) { Log(LogLevel.Error, data); }
         public void LogWarning(object data) { Log(LogLevel.Warning, data); }
         public void LogMessage(object data) { Log(LogLevel.Message, data); }

@@ -1,5 +1,5 @@
 // Stand-in for the BepInEx loader's plug-in side: the BepInPlugin attribute, BaseUnityPlugin
-// (Config, Logger, Info), PluginInfo, Paths and the Chainloader's list of loaded plug-ins.
+// (Config, Logger), PluginInfo, Paths and the Chainloader's list of loaded plug-ins.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -40,7 +40,6 @@ namespace BepInEx
     // file is opened, and the plug-in is listed in Chainloader.PluginInfos.
     public abstract class BaseUnityPlugin : MonoBehaviour
     {
-        public PluginInfo Info { get; }
         public ConfigFile Config { get; }
         protected ManualLogSource Logger { get; }
 
@@ -51,7 +50,6 @@ namespace BepInEx
             if (!Bootstrap.Chainloader.PluginInfos.TryGetValue(meta.GUID, out var info))
                 Bootstrap.Chainloader.PluginInfos[meta.GUID] = info = new PluginInfo { Metadata = meta };
             info.Instance = this;
-            Info = info;
             Logger = Logging.Logger.CreateLogSource(meta.Name);
             Config = new ConfigFile(Path.Combine(Paths.ConfigPath, meta.GUID + ".cfg"), true);
         }

@@ -219,11 +219,13 @@ namespace UnityEngine
         public T[] GetComponentsInChildren<T>() => GetComponentsInChildren<T>(false);
         public T[] GetComponentsInChildren<T>(bool includeInactive) { List<T> list = new List<T>(); GetComponentsInChildren(includeInactive, list); return list.ToArray(); }
         public void GetComponentsInChildren<T>(List<T> results) { results.Clear(); GetComponentsInChildren(false, results); }
-        public void GetComponentsInChildren<T>(bool includeInactive, List<T> results)
+        // Like the engine's, the list is cleared first.
+        public void GetComponentsInChildren<T>(bool includeInactive, List<T> results) { results.Clear(); AddInChildren(includeInactive, results); }
+        private void AddInChildren<T>(bool includeInactive, List<T> results)
         {
             if (!includeInactive && !m_active) return;
             foreach (Component c in m_components) if (c is T t) results.Add(t);
-            foreach (Transform child in m_transform.m_children) child.m_gameObject.GetComponentsInChildren(includeInactive, results);
+            foreach (Transform child in m_transform.m_children) child.m_gameObject.AddInChildren(includeInactive, results);
         }
         public T GetComponentInParent<T>() => GetComponentInParent<T>(false);
         public T GetComponentInParent<T>(bool includeInactive)

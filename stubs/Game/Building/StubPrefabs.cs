@@ -14,7 +14,7 @@ public static class StubPrefabs
     static readonly Dictionary<WearNTear.MaterialType, Material> s_materials = new Dictionary<WearNTear.MaterialType, Material>();
     static PieceTable s_hammerTable;
 
-    // The wood types' piece families: name prefix test, material, cost per size unit (+ a fixed extra).
+    // The piece families (WoodShapes' types and stone): material, item paid per size unit, one of an extra item, station.
     sealed class Family { public WearNTear.MaterialType Material; public string Item, Extra, Station; }
 
     static readonly Dictionary<string, Family> Families = new Dictionary<string, Family>

@@ -172,6 +172,7 @@ public class WearNTear : MonoBehaviour
     {
         if (this == null) return;
         if (!blockDrop && m_piece != null) m_piece.DropResources();
+        if (!blockDrop) GetComponent<DropOnDestroyed>()?.OnDestroyed();
         if (m_destroyedEffect != null) m_destroyedEffect.Create(transform.position, transform.rotation);
         RPC_CreateFragments(0L);
         if (ZNetScene.instance != null) ZNetScene.instance.Destroy(gameObject);

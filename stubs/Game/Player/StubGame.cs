@@ -35,7 +35,7 @@ public static class StubGame
         if (table != null)
             foreach (GameObject prefab in table.m_pieces)
                 if (prefab != null && prefab.GetComponent<Piece>() != null) player.m_knownRecipes.Add(prefab.GetComponent<Piece>().m_name);
-        Keep(new GameObject("Main Camera")).AddComponent<GameCamera>().Look(player.GetEyePoint() + Vector3.forward * 10f);
+        Keep(new GameObject("Main Camera", typeof(Camera))).AddComponent<GameCamera>().Look(player.GetEyePoint() + Vector3.forward * 10f);
         return player;
     }
 

@@ -84,10 +84,12 @@ public class DropOnDestroyed : MonoBehaviour
 	}
 }
 
+[System.Serializable]
 public class EffectList
 {
 	public EffectData[] m_effectPrefabs = new EffectData[0];
 
+	[System.Serializable]
 	public class EffectData
 	{
 		public GameObject m_prefab;

@@ -1,0 +1,179 @@
+using System;
+using System.Linq;
+using BepInEx.Configuration;
+using UnityEngine;
+using Xunit;
+
+// The mirror mode, the iron cores inside timber and the stability meter: what each does while
+// the player builds.
+static class BuildInput
+{
+    public static void Look(float x, float y, float z)
+    {
+        GameCamera.instance.Look(new Vector3(x, y, z));
+        EngineLoop.Step(Host.Step);
+    }
+
+    public static void Key(KeyCode key, KeyCode modifier = KeyCode.None)
+    {
+        Input.Hold(modifier, true);
+        Host.Press(key);
+        Input.Hold(modifier, false);
+    }
+
+    public static int Count(string prefab, float x, float y, float z) =>
+        Host.Placed().Count(p => Utils.GetPrefabName(p.gameObject) == prefab && Vector3.Distance(p.transform.position, new Vector3(x, y, z)) < 0.01f);
+}
+
+public class MirrorTests : IDisposable
+{
+    // The lines outlive a world: none is left for other tests.
+    public void Dispose() { NorroVia.Mirror.Lines[0] = NorroVia.Mirror.Lines[1] = null; }
+
+    // A line along z through x = 0 (or, with the second line key, along x through z = 0).
+    static void Line(KeyCode key, KeyCode modifier, bool second = false)
+    {
+        StubGame.Select("woodwall");
+        if (second) { BuildInput.Look(4, 36, 0); BuildInput.Key(key, modifier); BuildInput.Look(8, 36, 0); }
+        else { BuildInput.Look(0, 36, 3); BuildInput.Key(key, modifier); BuildInput.Look(0, 36, 8); }
+        BuildInput.Key(key, modifier);
+    }
+
+    [Fact]
+    public void With_a_line_set_by_the_line_key_placing_and_removing_is_mirrored_until_the_clear_key()
+    {
+        Host.World("Creative", ("5 - Mirror", "Line key", new KeyboardShortcut(KeyCode.M)));
+        StubGame.Select("woodwall");
+        BuildInput.Look(0, 36, 3);
+        BuildInput.Key(KeyCode.M);
+        Assert.StartsWith("Mirror line: first point set. Now M on the second point", Host.LastMessage);
+        BuildInput.Look(0, 36, 8);
+        BuildInput.Key(KeyCode.M);
+        Assert.StartsWith("Mirror line set: placing and removing is mirrored.", Host.LastMessage);
+        Host.Place("woodwall", new Vector3(3, 36, 4));
+        Assert.Equal(1, BuildInput.Count("woodwall", -3, 36, 4));
+        BuildInput.Look(3, 37, 4);
+        Host.Press(KeyCode.Mouse1);
+        Assert.Empty(Host.Placed());
+        BuildInput.Key(KeyCode.N, KeyCode.LeftControl);
+        Assert.Equal("Mirror lines removed", Host.LastMessage);
+        Host.Place("woodwall", new Vector3(3, 36, 4));
+        Assert.Single(Host.Placed());
+        Assert.Empty(EngineLoop.Errors);
+    }
+
+    [Fact]
+    public void Two_lines_fill_the_four_quarters_once_each_and_with_the_setting_off_nothing_is_mirrored()
+    {
+        Host.World("Creative");
+        Line(KeyCode.N, KeyCode.None);
+        Line(KeyCode.N, KeyCode.LeftAlt, second: true);
+        Assert.Contains("Both lines: every piece goes into all four quarters.", Host.LastMessage);
+        Host.Place("woodwall", new Vector3(3, 36, 4));
+        foreach (var (x, z) in new[] { (3, 4), (-3, 4), (3, -4), (-3, -4) }) Assert.Equal(1, BuildInput.Count("woodwall", x, 36, z));
+        // On the first line: itself and one image across the second line, not two.
+        Host.Place("woodwall", new Vector3(0, 36, 6), 90);
+        Assert.Equal(6, Host.Placed().Count);
+        // Where each image would go the same piece already stands.
+        Host.Place("woodwall", new Vector3(-3, 36, -4));
+        Assert.Equal(7, Host.Placed().Count);
+        Host.Setting("5 - Mirror", "Mirror building").BoxedValue = false;
+        Host.Place("woodwall", new Vector3(6, 36, 9));
+        Assert.Equal(8, Host.Placed().Count);
+    }
+
+    [Fact]
+    public void The_building_key_copies_the_aimed_side_across_the_line_clearing_what_stood_there()
+    {
+        Host.World("Creative");
+        Host.Place("woodwall", new Vector3(3, 36, 4));
+        Host.Place("woodwall", new Vector3(5, 36, 4));
+        Host.Place("wood_beam", new Vector3(-4, 36, 4), 90);
+        StubGame.Select("woodwall");
+        BuildInput.Look(3, 37, 4);
+        BuildInput.Key(KeyCode.N, KeyCode.LeftShift);
+        Assert.Equal("Set a mirror line first: N on two points", Host.LastMessage);
+        Line(KeyCode.N, KeyCode.None);
+        BuildInput.Look(3, 37, 4);
+        BuildInput.Key(KeyCode.N, KeyCode.LeftShift);
+        Host.Run(0.5f);
+        Assert.Equal("Copied 2 pieces to the other side (cleared 1 there first; 2 in the building)", Host.LastMessage);
+        Assert.Equal(1, BuildInput.Count("woodwall", -3, 36, 4));
+        Assert.Equal(1, BuildInput.Count("woodwall", -5, 36, 4));
+        Assert.Equal(4, Host.Placed().Count);
+        Assert.Empty(EngineLoop.Errors);
+    }
+}
+
+public class IronCoreTests
+{
+    [Fact]
+    public void A_timber_beam_gets_its_wood_iron_twin_inside_and_takes_it_along_when_removed()
+    {
+        Host.World("Creative", ("3 - Player", "Iron inside timber", true));
+        Host.Place("stave_beam_2m", new Vector3(2, 36, 2));
+        Assert.Equal(1, BuildInput.Count("woodiron_beam", 2, 36, 2));
+        StubGame.Select("woodwall");
+        BuildInput.Look(2, 36.1f, 2);
+        Host.Press(KeyCode.Mouse1);
+        Assert.Empty(Host.Placed());
+        Assert.Empty(EngineLoop.Errors);
+    }
+
+    [Fact]
+    public void A_4_m_beam_gets_two_2_m_cores_end_to_end_a_timber_wall_none_and_none_with_the_setting_off()
+    {
+        Host.World("Creative", ("3 - Player", "Iron inside timber", true));
+        Host.Place("stave_beam_4m", new Vector3(0, 36, 5), 90);
+        Assert.Equal(1, BuildInput.Count("woodiron_beam", 0, 36, 4));
+        Assert.Equal(1, BuildInput.Count("woodiron_beam", 0, 36, 6));
+        Host.Place("stave_wall_2x2", new Vector3(-4, 36, 2));
+        Assert.Equal(4, Host.Placed().Count);
+        Host.World("Creative");
+        Host.Place("stave_beam_2m", new Vector3(2, 36, 2));
+        Assert.Single(Host.Placed());
+    }
+}
+
+public class StabilityMeterTests
+{
+    // The meter's line under the crosshair while the hammer is out and aimed there; null if none.
+    static string Meter(float x, float y, float z)
+    {
+        StubGame.Select("woodwall");
+        BuildInput.Look(x, y, z);
+        Host.Run(0.1f);
+        return StubGame.Show().FirstOrDefault(l => l.StartsWith("Stability") || l == "Will collapse" || l == "Unsupported" || l == "Needs no support");
+    }
+
+    [Fact]
+    public void The_piece_aimed_at_with_the_hammer_shows_its_stability_and_none_with_building_stability_off()
+    {
+        Host.World("Creative", ("3 - Player", "Stability meter numbers", true));
+        Host.Place("woodwall", new Vector3(0, 36, 3));
+        Host.Place("piece_workbench", new Vector3(3, 36, 3));
+        Assert.Equal("Stability 100% (100/100, needs 10)", Meter(0, 37, 3));
+        Assert.Equal("Needs no support", Meter(3, 36.5f, 3));
+        Assert.Null(Meter(-3, 36, 6));
+        Host.World("Creative", ("3 - Player", "Building stability", false));
+        Host.Place("woodwall", new Vector3(0, 36, 3));
+        Assert.Null(Meter(0, 37, 3));
+        Assert.Empty(EngineLoop.Errors);
+    }
+
+    [Fact]
+    public void A_beam_too_far_out_shows_Will_collapse_before_the_game_brings_it_down()
+    {
+        Host.World("Creative");
+        // Six 2 m beams out from the top of a wall: each loses support; the sixth falls below the least.
+        Host.Place("woodwall", new Vector3(0, 36, 2));
+        for (int i = 1; i <= 6; i++) Host.Place("wood_beam", new Vector3(2 * i, 37.8f, 2));
+        Assert.Equal("Will collapse", Meter(12, 37.9f, 2));
+        Assert.Equal("Stability 4%", Meter(10, 37.9f, 2));
+        Assert.Equal("Stability 61%", Meter(2, 37.9f, 2));
+        Assert.Equal(7, Host.Placed().Count);
+        Host.Run(2f);
+        Assert.Equal(6, Host.Placed().Count);
+        Assert.Equal(0, BuildInput.Count("wood_beam", 12, 37.8f, 2));
+    }
+}
