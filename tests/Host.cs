@@ -10,8 +10,18 @@ using BepInEx.Configuration;
 using NorroVia;
 using UnityEngine;
 using Xunit;
+using Xunit.Abstractions;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
+[assembly: TestCollectionOrderer("ReloadLast", "Tests")]
+
+// Puts the hot-reload class last: the second copy stays loaded, and as it has the same module id
+// as the first, Harmony binds patches the first copy makes afterwards to the copy's methods.
+public class ReloadLast : ITestCollectionOrderer
+{
+    public IEnumerable<ITestCollection> OrderTestCollections(IEnumerable<ITestCollection> collections) =>
+        collections.OrderBy(c => c.DisplayName.EndsWith("HotReloadTests"));
+}
 
 static class Host
 {
@@ -38,7 +48,7 @@ static class Host
     // (the earlier copy and its components removed first).
     public static void Load(string config)
     {
-        if (Plugin != null)
+        if ((object)Plugin != null)
         {
             foreach (var b in Manager.GetComponents<MonoBehaviour>()) UnityEngine.Object.DestroyImmediate(b);
             File.WriteAllText(ConfigFile, config);

@@ -66,7 +66,7 @@ namespace NorroVia
 
         void Update()
         {
-            PieceTable table = ObjectDB.instance?.GetItemPrefab("Hammer")?.GetComponent<ItemDrop>()?.m_itemData?.m_shared?.m_buildPieces;
+            PieceTable table = HammerTable;
             if (table == null)
             {
                 return;
@@ -104,9 +104,11 @@ namespace NorroVia
         }
 
         // A copy loaded over this one registers its own tools: these leave the table and the list.
+        static PieceTable HammerTable => ObjectDB.instance?.GetItemPrefab("Hammer")?.GetComponent<ItemDrop>()?.m_itemData?.m_shared?.m_buildPieces;
+
         void OnDestroy()
         {
-            PieceTable table = ObjectDB.instance?.GetItemPrefab("Hammer")?.GetComponent<ItemDrop>()?.m_itemData?.m_shared?.m_buildPieces;
+            PieceTable table = HammerTable;
             foreach (Tool tool in All)
                 if (tool.Prefab != null) table?.m_pieces.Remove(tool.Prefab);
             All.Clear();
