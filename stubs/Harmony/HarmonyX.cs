@@ -1,6 +1,7 @@
 // Stand-in for the two members that the loader's own fork of Harmony adds to HarmonyLib.Harmony
 // (the fork is not served here): they hand on to Lib.Harmony from NuGet.
 using System;
+using System.Linq;
 
 namespace HarmonyLib
 {
@@ -19,8 +20,12 @@ namespace HarmonyLib
 
         extension(Harmony harmony)
         {
-            // Removes the patches made under this instance's id only.
-            public void UnpatchSelf() => harmony.UnpatchAll(harmony.Id);
+            // Removes the patches made under this instance's id only, by their owner.
+            public void UnpatchSelf()
+            {
+                foreach (var method in harmony.GetPatchedMethods().ToList())
+                    harmony.Unpatch(method, HarmonyPatchType.All, harmony.Id);
+            }
         }
     }
 }
