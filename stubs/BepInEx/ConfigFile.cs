@@ -40,8 +40,6 @@ namespace BepInEx.Configuration
 
     public abstract class AcceptableValueBase
     {
-        public Type ValueType { get; }
-        protected AcceptableValueBase(Type valueType) { ValueType = valueType; }
         public abstract object Clamp(object value);
         public abstract string ToDescriptionString();
     }
@@ -51,7 +49,7 @@ namespace BepInEx.Configuration
         public T MinValue { get; }
         public T MaxValue { get; }
 
-        public AcceptableValueRange(T minValue, T maxValue) : base(typeof(T))
+        public AcceptableValueRange(T minValue, T maxValue)
         {
             MinValue = minValue;
             MaxValue = maxValue;
@@ -68,12 +66,6 @@ namespace BepInEx.Configuration
         {
             return "# Acceptable value range: From " + ConfigFile.Write(MinValue) + " to " + ConfigFile.Write(MaxValue);
         }
-    }
-
-    public sealed class SettingChangedEventArgs : EventArgs
-    {
-        public ConfigEntryBase ChangedSetting { get; }
-        public SettingChangedEventArgs(ConfigEntryBase changedSetting) { ChangedSetting = changedSetting; }
     }
 
     public abstract class ConfigEntryBase
@@ -146,7 +138,6 @@ namespace BepInEx.Configuration
 
         public string ConfigFilePath { get; }
         public bool SaveOnConfigSet { get; set; }
-        public event EventHandler<SettingChangedEventArgs> SettingChanged;
 
         public ConfigFile(string configPath, bool saveOnInit)
         {
@@ -231,7 +222,6 @@ namespace BepInEx.Configuration
 
         internal void OnSettingChanged(object sender, ConfigEntryBase entry)
         {
-            SettingChanged?.Invoke(sender, new SettingChangedEventArgs(entry));
             if (SaveOnConfigSet) Save();
         }
 

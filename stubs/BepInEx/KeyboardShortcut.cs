@@ -24,7 +24,6 @@ namespace BepInEx.Configuration
         // Down this frame with every modifier held.
         public bool IsDown() { return MainKey != KeyCode.None && Input.GetKeyDown(MainKey) && ModifiersHeld(); }
         public bool IsPressed() { return MainKey != KeyCode.None && Input.GetKey(MainKey) && ModifiersHeld(); }
-        public bool IsUp() { return MainKey != KeyCode.None && Input.GetKeyUp(MainKey) && ModifiersHeld(); }
 
         bool ModifiersHeld() { return Modifiers.All(Input.GetKey); }
 

@@ -1,7 +1,5 @@
-// Stand-in for TextMesh Pro: text components hold their text and style (preferred size estimated from font size and line
-// count); the input field keeps its text, fires onValueChanged on changes and takes typed text (Input.inputString) while focused.
-using System;
-using System.Text.RegularExpressions;
+// Stand-in for TextMesh Pro: text components hold their text and style; the input field keeps its text, fires
+// onValueChanged on changes and takes typed text (Input.inputString) while focused.
 using UnityEngine;
 using UnityEngine.Events;
 using UnityEngine.UI;
@@ -18,47 +16,23 @@ namespace TMPro
         CaplineLeft = 8193, Capline = 8194, CaplineRight = 8196,
     }
 
-    [Flags]
-    public enum FontStyles { Normal = 0, Bold = 1, Italic = 2, Underline = 4, LowerCase = 8, UpperCase = 16, SmallCaps = 32, Strikethrough = 64, Superscript = 128, Subscript = 256, Highlight = 512 }
     public enum TextOverflowModes { Overflow, Ellipsis, Masking, Truncate, ScrollRect, Page, Linked }
     public enum TextWrappingModes { NoWrap, Normal, PreserveWhitespace, PreserveWhitespaceNoWrap }
 
     public class TMP_FontAsset : ScriptableObject { }
 
-    public class TMP_Text : MaskableGraphic
+    public class TMP_Text : Graphic
     {
-        private static readonly Regex Tags = new Regex("<[^>]*>");
         private string m_text = "";
 
         public virtual string text { get => m_text; set => m_text = value ?? ""; }
-        public void SetText(string value) => text = value;
         public TMP_FontAsset font { get; set; }
         public Material fontSharedMaterial { get; set; }
         public float fontSize { get; set; } = 36f;
-        public FontStyles fontStyle { get; set; }
         public TextAlignmentOptions alignment { get; set; } = TextAlignmentOptions.TopLeft;
         public TextWrappingModes textWrappingMode { get; set; } = TextWrappingModes.Normal;
-        public bool enableWordWrapping { get => textWrappingMode == TextWrappingModes.Normal || textWrappingMode == TextWrappingModes.PreserveWhitespace; set => textWrappingMode = value ? TextWrappingModes.Normal : TextWrappingModes.NoWrap; }
         public TextOverflowModes overflowMode { get; set; }
         public bool richText { get; set; } = true;
-
-        // Estimates: a character is half the font size wide, a line 1.2 font sizes high; wrapped at the rect's width.
-        public string GetParsedText() => richText ? Tags.Replace(m_text, "") : m_text;
-        public float preferredWidth { get { float w = 0f; foreach (string line in GetParsedText().Split('\n')) w = Mathf.Max(w, line.Length * fontSize * 0.5f); return w; } }
-        public float preferredHeight => Lines() * fontSize * 1.2f;
-        public Vector2 GetPreferredValues() => new Vector2(preferredWidth, preferredHeight);
-        public Vector2 GetPreferredValues(string s) { string keep = m_text; m_text = s ?? ""; Vector2 v = GetPreferredValues(); m_text = keep; return v; }
-        public void ForceMeshUpdate(bool ignoreActiveState = false, bool forceTextReparsing = false) { }
-
-        private int Lines()
-        {
-            if (m_text.Length == 0) return 0;
-            float width = rectTransform != null ? rectTransform.rect.width : 0f;
-            int lines = 0;
-            foreach (string line in GetParsedText().Split('\n'))
-                lines += enableWordWrapping && width > 0f ? Mathf.Max(1, Mathf.CeilToInt(line.Length * fontSize * 0.5f / width)) : 1;
-            return lines;
-        }
     }
 
     public class TextMeshProUGUI : TMP_Text { }
@@ -82,13 +56,10 @@ namespace TMPro
         public int characterLimit { get; set; }
         public LineType lineType { get; set; }
         public bool readOnly { get; set; }
-        public bool richText { get; set; } = true;
         public int caretPosition { get; set; }
         public bool isFocused { get; private set; }
-        public bool multiLine => lineType != LineType.SingleLine;
 
         public string text { get => m_text; set => SetText(value, true); }
-        public void SetTextWithoutNotify(string value) => SetText(value, false);
 
         private void SetText(string value, bool notify)
         {

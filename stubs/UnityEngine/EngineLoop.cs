@@ -1,4 +1,4 @@
-// Stand-in for the Unity engine's player loop (stub-only EngineLoop: Step runs a frame, Clear empties the scene), its message
+// Stand-in for the Unity engine's player loop (stub-only EngineLoop: Step runs a frame), its message
 // dispatch (Awake/OnEnable/Start/Update/LateUpdate/OnDisable/OnDestroy by reflection) and Instantiate's hierarchy copy.
 using System;
 using System.Collections;
@@ -16,10 +16,6 @@ namespace UnityEngine
 
         // Stub-only: exceptions thrown by messages and coroutines (logged like the engine does, then kept here for tests).
         public static readonly List<Exception> Errors = new List<Exception>();
-
-        // Stub-only: marks a hierarchy as a prefab asset: it gets no Update, is not found by Find/FindObjectsByType/Physics,
-        // but can be instantiated (the copies are live).
-        public static void MakePrefab(GameObject go) => go.m_prefab = true;
 
         public static void Step(float deltaTime)
         {
@@ -51,20 +47,6 @@ namespace UnityEngine
             Input.EndFrame();
         }
 
-        public static void Clear()
-        {
-            foreach (GameObject go in s_objects.ToArray())
-                if (!go.m_destroyed && go.m_transform.m_parent == null) go.DestroyHierarchy();
-            s_objects.Clear();
-            s_behaviours.Clear();
-            s_colliders.Clear();
-            Errors.Clear();
-            Time.Reset();
-            Input.Reset();
-            Camera.s_cameras.Clear();
-            RenderTexture.active = null;
-        }
-
         private static void Compact()
         {
             s_objects.RemoveAll(o => o.m_destroyed);
@@ -82,23 +64,17 @@ namespace UnityEngine
             if (c is Collider col) s_colliders.Add(col);
         }
 
-        internal static List<T> FindAll<T>(bool includeInactive, bool includePrefabs = false) where T : Object
+        internal static List<T> FindAll<T>(bool includeInactive) where T : Object
         {
             List<T> found = new List<T>();
             foreach (GameObject go in Objects())
             {
-                if (go.m_destroyed || !(includeInactive ? includePrefabs || !IsPrefab(go) : go.IsLive)) continue;
+                if (go.m_destroyed || !(includeInactive || go.IsLive)) continue;
                 if (go is T g) found.Add(g);
                 foreach (Component c in go.m_components)
                     if (c is T t && (includeInactive || !(c is Behaviour be) || be.enabled)) found.Add(t);
             }
             return found;
-        }
-
-        private static bool IsPrefab(GameObject go)
-        {
-            for (Transform t = go.m_transform; t != null; t = t.m_parent) if (t.m_gameObject.m_prefab) return true;
-            return false;
         }
 
         // Awake (once) and OnEnable when a component first lives on an active object.

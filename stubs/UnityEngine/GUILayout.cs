@@ -22,17 +22,12 @@ namespace UnityEngine
         public static void Clear() { Drawn.Clear(); s_pending.Clear(); }
 
         public static GUILayoutOption ExpandWidth(bool expand) => new GUILayoutOption("expandWidth", expand);
-        public static GUILayoutOption Width(float width) => new GUILayoutOption("width", width);
         public static GUILayoutOption Height(float height) => new GUILayoutOption("height", height);
 
         public static void BeginVertical(params GUILayoutOption[] options) { }
         public static void EndVertical() { }
-        public static void BeginHorizontal(params GUILayoutOption[] options) { }
-        public static void EndHorizontal() { }
         public static Vector2 BeginScrollView(Vector2 scrollPosition, params GUILayoutOption[] options) => scrollPosition;
         public static void EndScrollView() { }
-        public static void Space(float pixels) { }
-        public static void FlexibleSpace() { }
 
         public static void Label(string text, params GUILayoutOption[] options) => Drawn.Add("label " + text);
 

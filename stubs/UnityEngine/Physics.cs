@@ -6,10 +6,6 @@ using System.Collections.Generic;
 namespace UnityEngine
 {
     public enum QueryTriggerInteraction { UseGlobal, Ignore, Collide }
-    public enum RigidbodyConstraints { None = 0, FreezePositionX = 2, FreezePositionY = 4, FreezePositionZ = 8, FreezePosition = 14, FreezeRotationX = 16, FreezeRotationY = 32, FreezeRotationZ = 64, FreezeRotation = 112, FreezeAll = 126 }
-    public enum RigidbodyInterpolation { None, Interpolate, Extrapolate }
-    public enum CollisionDetectionMode { Discrete, Continuous, ContinuousDynamic, ContinuousSpeculative }
-    public enum ForceMode { Force = 0, Acceleration = 5, Impulse = 1, VelocityChange = 2 }
 
     public struct LayerMask
     {
@@ -24,9 +20,7 @@ namespace UnityEngine
 
         private int m_Mask;
         public int value { get => m_Mask; set => m_Mask = value; }
-        public static implicit operator int(LayerMask m) => m.m_Mask;
         public static implicit operator LayerMask(int i) => new LayerMask { m_Mask = i };
-        public static string LayerToName(int layer) => layer >= 0 && layer < 32 ? s_names[layer] : "";
         public static int NameToLayer(string name) => string.IsNullOrEmpty(name) ? -1 : Array.IndexOf(s_names, name);
         public static int GetMask(params string[] names)
         {
@@ -46,22 +40,13 @@ namespace UnityEngine
         public float distance;
         internal Collider m_Collider;
         public Collider collider => m_Collider;
-        public Transform transform => m_Collider != null ? m_Collider.transform : null;
-        public Rigidbody rigidbody => m_Collider != null ? m_Collider.attachedRigidbody : null;
-        public Vector3 barycentricCoordinate { get; set; }
-        public int triangleIndex { get; set; }
     }
 
     public static class Physics
     {
         public const int DefaultRaycastLayers = ~4;
         public const int AllLayers = -1;
-        public const int IgnoreRaycastLayer = 4;
         public static bool queriesHitTriggers { get; set; } = true;
-        public static Vector3 gravity { get; set; } = new Vector3(0f, -9.81f, 0f);
-        public static bool autoSyncTransforms { get; set; }
-        public static void SyncTransforms() { }
-        public static void IgnoreCollision(Collider a, Collider b, bool ignore = true) { }
 
         private static IEnumerable<Collider> Candidates(int layerMask, QueryTriggerInteraction q)
         {
@@ -81,8 +66,6 @@ namespace UnityEngine
                 if (c.Raycast(ray, out RaycastHit hit, maxDistance)) hits.Add(hit);
             return hits.ToArray();
         }
-        public static RaycastHit[] RaycastAll(Vector3 origin, Vector3 direction, float maxDistance = Mathf.Infinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal)
-            => RaycastAll(new Ray(origin, direction), maxDistance, layerMask, q);
 
         public static bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance = Mathf.Infinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal)
         {
@@ -94,10 +77,6 @@ namespace UnityEngine
         }
         public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo, float maxDistance = Mathf.Infinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal)
             => Raycast(new Ray(origin, direction), out hitInfo, maxDistance, layerMask, q);
-        public static bool Raycast(Vector3 origin, Vector3 direction, float maxDistance = Mathf.Infinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal)
-            => Raycast(new Ray(origin, direction), out _, maxDistance, layerMask, q);
-        public static bool Raycast(Ray ray, float maxDistance = Mathf.Infinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal)
-            => Raycast(ray, out _, maxDistance, layerMask, q);
 
         public static Collider[] OverlapSphere(Vector3 position, float radius, int layerMask = AllLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal)
         {
@@ -117,11 +96,8 @@ namespace UnityEngine
                 if (c.bounds.Intersects(query)) found.Add(c);
             return found.ToArray();
         }
-        public static Collider[] OverlapBox(Vector3 center, Vector3 halfExtents) => OverlapBox(center, halfExtents, Quaternion.identity);
         public static int OverlapBoxNonAlloc(Vector3 center, Vector3 halfExtents, Collider[] results, Quaternion orientation, int layerMask = AllLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal)
             => Fill(OverlapBox(center, halfExtents, orientation, layerMask, q), results);
-        public static int OverlapBoxNonAlloc(Vector3 center, Vector3 halfExtents, Collider[] results)
-            => Fill(OverlapBox(center, halfExtents, Quaternion.identity), results);
 
         private static int Fill(Collider[] found, Collider[] results)
         {
@@ -139,23 +115,17 @@ namespace UnityEngine
         }
     }
 
-    public class PhysicsMaterial : Object { public float dynamicFriction, staticFriction, bounciness; }
-
     public class Collider : Component
     {
         private bool m_enabled = true;
         public bool enabled { get => m_enabled; set => m_enabled = value; }
         public bool isTrigger { get; set; }
-        public float contactOffset { get; set; } = 0.01f;
-        public PhysicsMaterial sharedMaterial { get; set; }
-        public PhysicsMaterial material { get => sharedMaterial; set => sharedMaterial = value; }
         public Rigidbody attachedRigidbody => gameObject.GetComponentInParent<Rigidbody>(true);
 
         // The world-space AABB; a collider with no shape has empty bounds at its position.
         public virtual Bounds bounds => new Bounds(transform.position, Vector3.zero);
 
         public Vector3 ClosestPoint(Vector3 position) => bounds.ClosestPoint(position);
-        public Vector3 ClosestPointOnBounds(Vector3 position) => bounds.ClosestPoint(position);
 
         public bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance)
         {
@@ -230,46 +200,14 @@ namespace UnityEngine
         public bool convex { get; set; }
     }
 
-    // Joints only hold their connection (no simulation).
     public class Joint : Component
     {
-        public Rigidbody connectedBody { get; set; }
-        public float breakForce { get; set; } = Mathf.Infinity;
-        public float breakTorque { get; set; } = Mathf.Infinity;
-        public bool enableCollision { get; set; }
     }
 
     public class Rigidbody : Component
     {
         public Vector3 position { get => transform.position; set => transform.position = value; }
-        public Quaternion rotation { get => transform.rotation; set => transform.rotation = value; }
         public Vector3 linearVelocity { get; set; }
-        public Vector3 velocity { get => linearVelocity; set => linearVelocity = value; }
-        public Vector3 angularVelocity { get; set; }
-        public float mass { get; set; } = 1f;
-        public float linearDamping { get; set; }
-        public float drag { get => linearDamping; set => linearDamping = value; }
-        public float angularDamping { get; set; } = 0.05f;
-        public float angularDrag { get => angularDamping; set => angularDamping = value; }
-        public bool isKinematic { get; set; }
-        public bool useGravity { get; set; } = true;
         public bool detectCollisions { get; set; } = true;
-        public RigidbodyConstraints constraints { get; set; }
-        public RigidbodyInterpolation interpolation { get; set; }
-        public CollisionDetectionMode collisionDetectionMode { get; set; }
-        public Vector3 centerOfMass { get; set; }
-        public Vector3 worldCenterOfMass => transform.TransformPoint(centerOfMass);
-        private bool m_sleeping;
-        public void MovePosition(Vector3 p) => position = p;
-        public void MoveRotation(Quaternion r) => rotation = r;
-        public void AddForce(Vector3 force, ForceMode mode = ForceMode.Force)
-        {
-            float dt = mode == ForceMode.Force || mode == ForceMode.Acceleration ? Time.fixedDeltaTime : 1f;
-            float m = mode == ForceMode.Force || mode == ForceMode.Impulse ? mass : 1f;
-            linearVelocity += force * (dt / m);
-        }
-        public void Sleep() => m_sleeping = true;
-        public void WakeUp() => m_sleeping = false;
-        public bool IsSleeping() => m_sleeping;
     }
 }

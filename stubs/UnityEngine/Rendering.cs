@@ -14,14 +14,8 @@ namespace UnityEngine
     public enum TextureFormat { Alpha8 = 1, ARGB4444 = 2, RGB24 = 3, RGBA32 = 4, ARGB32 = 5, RGB565 = 7, R16 = 9, DXT1 = 10, DXT5 = 12, BGRA32 = 14, RGBAFloat = 20 }
     public enum RenderTextureFormat { ARGB32 = 0, Depth = 1, ARGBHalf = 2, Default = 7, ARGBFloat = 11, R8 = 16, DefaultHDR = 9 }
     public enum RenderTextureReadWrite { Default, Linear, sRGB }
-    public enum FilterMode { Point, Bilinear, Trilinear }
     public enum TextureWrapMode { Repeat, Clamp, Mirror, MirrorOnce }
     public enum CameraClearFlags { Skybox = 1, Color = 2, SolidColor = 2, Depth = 3, Nothing = 4 }
-    public enum LineAlignment { View, TransformZ }
-    public enum LineTextureMode { Stretch, Tile, DistributePerSegment, RepeatPerSegment }
-    public enum LightType { Spot, Directional, Point }
-    public enum LightShadows { None, Hard, Soft }
-    public enum FogMode { Linear = 1, Exponential, ExponentialSquared }
     public enum SpriteMeshType { FullRect, Tight }
 
     public class UnityException : Exception { public UnityException(string message) : base(message) { } }
@@ -32,23 +26,13 @@ namespace UnityEngine
         internal int m_width, m_height;
         public virtual int width { get => m_width; set => m_width = value; }
         public virtual int height { get => m_height; set => m_height = value; }
-        public FilterMode filterMode { get; set; } = FilterMode.Bilinear;
         public TextureWrapMode wrapMode { get; set; }
-        public int anisoLevel { get; set; } = 1;
-        public float mipMapBias { get; set; }
 
         internal void Allocate(int w, int h)
         {
             m_width = w;
             m_height = h;
             m_pixels = new Color[w * h];
-        }
-
-        internal override Object CloneObject()
-        {
-            Texture copy = (Texture)base.CloneObject();
-            copy.m_pixels = (Color[])m_pixels?.Clone();
-            return copy;
         }
 
         internal Color Texel(int x, int y)
@@ -75,7 +59,6 @@ namespace UnityEngine
     {
         public TextureFormat format { get; private set; }
         public bool isReadable { get; private set; } = true;
-        public int mipmapCount => 1;
 
         public Texture2D(int width, int height) : this(width, height, TextureFormat.RGBA32, true) { }
         public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain) : this(width, height, textureFormat, mipChain, false) { }
@@ -85,8 +68,6 @@ namespace UnityEngine
             Allocate(width, height);
         }
 
-        public static Texture2D whiteTexture { get { Texture2D t = new Texture2D(4, 4); for (int i = 0; i < 16; i++) t.m_pixels[i] = Color.white; return t; } }
-        public static Texture2D blackTexture { get { Texture2D t = new Texture2D(4, 4); for (int i = 0; i < 16; i++) t.m_pixels[i] = new Color(0, 0, 0, 0); return t; } }
 
         private void Readable()
         {
@@ -94,12 +75,8 @@ namespace UnityEngine
         }
 
         public bool Reinitialize(int width, int height) { Allocate(width, height); isReadable = true; return true; }
-        public bool Reinitialize(int width, int height, TextureFormat f, bool mipChain) { format = f; return Reinitialize(width, height); }
-        public bool Resize(int width, int height) => Reinitialize(width, height);
 
-        public Color GetPixel(int x, int y) { Readable(); return Texel(x, y); }
         public Color GetPixelBilinear(float u, float v) { Readable(); return Sample(u, v); }
-        public Color[] GetPixels() { Readable(); return (Color[])m_pixels.Clone(); }
         public Color[] GetPixels(int x, int y, int blockWidth, int blockHeight)
         {
             Readable();
@@ -111,7 +88,6 @@ namespace UnityEngine
         }
         public Color32[] GetPixels32() { Readable(); Color32[] c = new Color32[m_pixels.Length]; for (int i = 0; i < c.Length; i++) c[i] = m_pixels[i]; return c; }
 
-        public void SetPixel(int x, int y, Color c) { Readable(); if (x >= 0 && y >= 0 && x < m_width && y < m_height) m_pixels[y * m_width + x] = Store(c); }
         public void SetPixels(Color[] colors) => SetPixels(0, 0, m_width, m_height, colors);
         public void SetPixels(int x, int y, int blockWidth, int blockHeight, Color[] colors)
         {
@@ -157,9 +133,7 @@ namespace UnityEngine
         public static RenderTexture active { get; set; }
         public int depth { get; set; }
         public RenderTextureFormat format { get; set; }
-        public int antiAliasing { get; set; } = 1;
 
-        public RenderTexture(int width, int height, int depth) : this(width, height, depth, RenderTextureFormat.Default) { }
         public RenderTexture(int width, int height, int depth, RenderTextureFormat format)
         {
             m_width = width;
@@ -169,9 +143,7 @@ namespace UnityEngine
         }
 
         public bool Create() { if (m_pixels == null || m_pixels.Length != m_width * m_height) Allocate(m_width, m_height); return true; }
-        public bool IsCreated() => m_pixels != null;
         public void Release() => m_pixels = null;
-        public void DiscardContents() { }
 
         public static RenderTexture GetTemporary(int width, int height, int depthBuffer = 0, RenderTextureFormat format = RenderTextureFormat.Default, RenderTextureReadWrite readWrite = RenderTextureReadWrite.Default)
         {
@@ -190,8 +162,6 @@ namespace UnityEngine
 
     public static class Graphics
     {
-        public static void Blit(Texture source, RenderTexture dest) => Blit(source, dest, Vector2.one, Vector2.zero);
-        public static void Blit(Texture source, RenderTexture dest, Material mat) => Blit(source, dest, Vector2.one, Vector2.zero);
 
         // Each target pixel samples the source at uv * scale + offset.
         public static void Blit(Texture source, RenderTexture dest, Vector2 scale, Vector2 offset)
@@ -213,10 +183,8 @@ namespace UnityEngine
         public Texture2D texture { get; private set; }
         public Rect rect { get; private set; }
         public Rect textureRect => rect;
-        public Vector2 textureRectOffset => Vector2.zero;
         public Vector2 pivot { get; private set; }
         public float pixelsPerUnit { get; private set; }
-        public Bounds bounds => new Bounds(new Vector3((rect.width / 2f - pivot.x) / pixelsPerUnit, (rect.height / 2f - pivot.y) / pixelsPerUnit, 0f), new Vector3(rect.width / pixelsPerUnit, rect.height / pixelsPerUnit, 0f));
 
         // The pivot is given relative to the rectangle (0..1) and read back in pixels.
         public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit = 100f, uint extrude = 0, SpriteMeshType meshType = SpriteMeshType.Tight)
@@ -229,31 +197,19 @@ namespace UnityEngine
     public sealed class Shader : Object
     {
         private static readonly Dictionary<string, Shader> s_shaders = new Dictionary<string, Shader>();
-        private static readonly List<string> s_ids = new List<string>();
-        public int renderQueue => 2000;
-        public bool isSupported => true;
 
         public static Shader Find(string name)
         {
             if (!s_shaders.TryGetValue(name, out Shader s)) s_shaders[name] = s = new Shader { name = name };
             return s;
         }
-        public static int PropertyToID(string name)
-        {
-            int i = s_ids.IndexOf(name);
-            if (i < 0) { s_ids.Add(name); i = s_ids.Count - 1; }
-            return i;
-        }
-        internal static string IdToName(int id) => s_ids[id];
     }
 
     public class Material : Object
     {
         private Dictionary<string, object> m_props = new Dictionary<string, object>();
-        private HashSet<string> m_keywords = new HashSet<string>();
         public Shader shader { get; set; }
         public int renderQueue { get; set; } = -1;
-        public bool enableInstancing { get; set; }
 
         public Material(Shader shader) { this.shader = shader; name = shader != null ? shader.name : ""; }
         public Material(Material source)
@@ -262,38 +218,13 @@ namespace UnityEngine
             name = source.name;
             renderQueue = source.renderQueue;
             m_props = new Dictionary<string, object>(source.m_props);
-            m_keywords = new HashSet<string>(source.m_keywords);
         }
 
-        internal override Object CloneObject() => new Material(this);
-
         public Color color { get => GetColor("_Color"); set => SetColor("_Color", value); }
-        public Texture mainTexture { get => GetTexture("_MainTex"); set => SetTexture("_MainTex", value); }
-        public Vector2 mainTextureScale { get; set; } = Vector2.one;
-        public Vector2 mainTextureOffset { get; set; }
-        public string[] shaderKeywords { get { string[] k = new string[m_keywords.Count]; m_keywords.CopyTo(k); return k; } set => m_keywords = new HashSet<string>(value); }
 
         private T Get<T>(string n, T fallback) => m_props.TryGetValue(n, out object v) && v is T t ? t : fallback;
-        public bool HasProperty(string n) => m_props.ContainsKey(n) || n == "_Color" || n == "_MainTex";
-        public bool HasProperty(int id) => HasProperty(Shader.IdToName(id));
         public void SetColor(string n, Color c) => m_props[n] = c;
-        public void SetColor(int id, Color c) => SetColor(Shader.IdToName(id), c);
         public Color GetColor(string n) => Get(n, Color.white);
-        public Color GetColor(int id) => GetColor(Shader.IdToName(id));
-        public void SetFloat(string n, float f) => m_props[n] = f;
-        public void SetFloat(int id, float f) => SetFloat(Shader.IdToName(id), f);
-        public float GetFloat(string n) => Get(n, 0f);
-        public float GetFloat(int id) => GetFloat(Shader.IdToName(id));
-        public void SetInt(string n, int i) => SetFloat(n, i);
-        public int GetInt(string n) => (int)GetFloat(n);
-        public void SetTexture(string n, Texture t) => m_props[n] = t;
-        public void SetTexture(int id, Texture t) => SetTexture(Shader.IdToName(id), t);
-        public Texture GetTexture(string n) => Get<Texture>(n, null);
-        public Texture GetTexture(int id) => GetTexture(Shader.IdToName(id));
-        public void EnableKeyword(string k) => m_keywords.Add(k);
-        public void DisableKeyword(string k) => m_keywords.Remove(k);
-        public bool IsKeywordEnabled(string k) => m_keywords.Contains(k);
-        public void CopyPropertiesFromMaterial(Material m) { m_props = new Dictionary<string, object>(m.m_props); m_keywords = new HashSet<string>(m.m_keywords); }
     }
 
     public class Renderer : Component
@@ -301,36 +232,19 @@ namespace UnityEngine
         private Material[] m_materials = new Material[0];
         private bool m_instanced;
         public bool enabled { get; set; } = true;
-        public bool isVisible => enabled && gameObject.activeInHierarchy;
         public ShadowCastingMode shadowCastingMode { get; set; } = ShadowCastingMode.On;
         public bool receiveShadows { get; set; } = true;
-        public int sortingOrder { get; set; }
-        public int lightmapIndex { get; set; } = -1;
-        public bool allowOcclusionWhenDynamic { get; set; } = true;
 
         public Material sharedMaterial { get => m_materials.Length > 0 ? m_materials[0] : null; set { m_materials = new[] { value }; m_instanced = false; } }
-        public Material[] sharedMaterials { get => (Material[])m_materials.Clone(); set { m_materials = (Material[])value.Clone(); m_instanced = false; } }
 
         // Reading material(s) gives this renderer its own copies, as the engine does.
         public Material material { get { Instance(); return sharedMaterial; } set => sharedMaterial = value; }
-        public Material[] materials { get { Instance(); return sharedMaterials; } set { sharedMaterials = value; m_instanced = true; } }
         private void Instance()
         {
             if (m_instanced) return;
             m_instanced = true;
             for (int i = 0; i < m_materials.Length; i++)
                 if (m_materials[i] != null) m_materials[i] = new Material(m_materials[i]) { name = m_materials[i].name + " (Instance)" };
-        }
-
-
-        // The stand-in has no meshes: a renderer covers the unit cube of its transform.
-        public virtual Bounds bounds => LocalToWorld(new Bounds(Vector3.zero, Vector3.one));
-
-        internal Bounds LocalToWorld(Bounds local)
-        {
-            Transform t = transform;
-            Vector3 s = t.lossyScale;
-            return Physics.BoxBounds(t.TransformPoint(local.center), Vector3.Scale(local.extents, new Vector3(Mathf.Abs(s.x), Mathf.Abs(s.y), Mathf.Abs(s.z))), t.rotation);
         }
     }
 
@@ -342,32 +256,12 @@ namespace UnityEngine
         public int positionCount { get => m_positions.Length; set => Array.Resize(ref m_positions, Math.Max(0, value)); }
         public float startWidth { get; set; } = 1f;
         public float endWidth { get; set; } = 1f;
-        public float widthMultiplier { get; set; } = 1f;
         public Color startColor { get; set; } = Color.white;
         public Color endColor { get; set; } = Color.white;
         public bool useWorldSpace { get; set; } = true;
-        public bool loop { get; set; }
-        public int numCapVertices { get; set; }
-        public int numCornerVertices { get; set; }
-        public LineAlignment alignment { get; set; }
-        public LineTextureMode textureMode { get; set; }
 
         public void SetPosition(int index, Vector3 p) => m_positions[index] = p;
-        public Vector3 GetPosition(int index) => m_positions[index];
         public void SetPositions(Vector3[] positions) { int n = Math.Min(positions.Length, m_positions.Length); Array.Copy(positions, m_positions, n); }
-        public int GetPositions(Vector3[] positions) { int n = Math.Min(positions.Length, m_positions.Length); Array.Copy(m_positions, positions, n); return n; }
-
-        public override Bounds bounds
-        {
-            get
-            {
-                if (m_positions.Length == 0) return new Bounds(transform.position, Vector3.zero);
-                Bounds b = new Bounds(World(m_positions[0]), Vector3.zero);
-                foreach (Vector3 p in m_positions) b.Encapsulate(World(p));
-                return b;
-            }
-        }
-        private Vector3 World(Vector3 p) => useWorldSpace ? p : transform.TransformPoint(p);
     }
 
     public class Camera : Behaviour
@@ -389,11 +283,9 @@ namespace UnityEngine
         public float depth { get; set; }
         public bool allowHDR { get; set; } = true;
         public bool allowMSAA { get; set; } = true;
-        public bool useOcclusionCulling { get; set; } = true;
         public int pixelWidth => targetTexture != null ? targetTexture.width : Screen.width;
         public int pixelHeight => targetTexture != null ? targetTexture.height : Screen.height;
         public float aspect { get => m_aspect > 0f ? m_aspect : (float)pixelWidth / pixelHeight; set => m_aspect = value; }
-        public void ResetAspect() => m_aspect = -1f;
 
         // Takes the other camera's settings and placement.
         public void CopyFrom(Camera other)
@@ -421,7 +313,6 @@ namespace UnityEngine
                 return first;
             }
         }
-        public static Camera[] allCameras { get { s_cameras.RemoveAll(c => c.m_destroyed); return s_cameras.FindAll(c => c.enabled && c.gameObject.IsLive).ToArray(); } }
 
         // The stand-in draws nothing: a render clears the target to the background colour (or transparent black).
         public void Render()
@@ -435,28 +326,11 @@ namespace UnityEngine
 
     public class Light : Behaviour
     {
-        public LightType type { get; set; } = LightType.Point;
-        public Color color { get; set; } = Color.white;
-        public float intensity { get; set; } = 1f;
-        public float range { get; set; } = 10f;
-        public float spotAngle { get; set; } = 30f;
-        public LightShadows shadows { get; set; }
-        public float shadowStrength { get; set; } = 1f;
-        public int cullingMask { get; set; } = -1;
     }
 
     public static class RenderSettings
     {
-        public static bool fog { get; set; } = true;
         public static float fogDensity { get; set; } = 0.01f;
         public static Color fogColor { get; set; } = new Color(0.5f, 0.5f, 0.5f, 1f);
-        public static FogMode fogMode { get; set; } = FogMode.ExponentialSquared;
-        public static float fogStartDistance { get; set; }
-        public static float fogEndDistance { get; set; } = 300f;
-        public static Color ambientLight { get; set; } = new Color(0.2f, 0.2f, 0.2f, 1f);
-        public static Color ambientSkyColor { get => ambientLight; set => ambientLight = value; }
-        public static float ambientIntensity { get; set; } = 1f;
-        public static Material skybox { get; set; }
-        public static Light sun { get; set; }
     }
 }

@@ -1,5 +1,5 @@
 // Stand-in for the Unity engine's UI: UnityEngine.Events (UnityAction, UnityEvent), RectTransform and
-// UnityEngine.UI (Graphic, Image, Selectable, Button, ScrollRect, RectMask2D, Mask). No drawing: the objects hold
+// UnityEngine.UI (Graphic, Image, Selectable, Button, ScrollRect, RectMask2D). No drawing: the objects hold
 // their state; ScrollRect scrolls its content by the mouse wheel; buttons are clicked through onClick.Invoke().
 using System;
 using System.Collections.Generic;
@@ -8,40 +8,19 @@ namespace UnityEngine.Events
 {
     public delegate void UnityAction();
     public delegate void UnityAction<T0>(T0 arg0);
-    public delegate void UnityAction<T0, T1>(T0 arg0, T1 arg1);
 
-    public abstract class UnityEventBase
-    {
-        internal abstract void ClearListeners();
-        public void RemoveAllListeners() => ClearListeners();
-        public int GetPersistentEventCount() => 0;
-    }
-
-    public class UnityEvent : UnityEventBase
+    public class UnityEvent
     {
         private readonly List<UnityAction> m_calls = new List<UnityAction>();
         public void AddListener(UnityAction call) => m_calls.Add(call);
-        public void RemoveListener(UnityAction call) => m_calls.Remove(call);
-        internal override void ClearListeners() => m_calls.Clear();
         public void Invoke() { foreach (UnityAction a in m_calls.ToArray()) a(); }
     }
 
-    public class UnityEvent<T0> : UnityEventBase
+    public class UnityEvent<T0>
     {
         private readonly List<UnityAction<T0>> m_calls = new List<UnityAction<T0>>();
         public void AddListener(UnityAction<T0> call) => m_calls.Add(call);
-        public void RemoveListener(UnityAction<T0> call) => m_calls.Remove(call);
-        internal override void ClearListeners() => m_calls.Clear();
         public void Invoke(T0 arg0) { foreach (UnityAction<T0> a in m_calls.ToArray()) a(arg0); }
-    }
-
-    public class UnityEvent<T0, T1> : UnityEventBase
-    {
-        private readonly List<UnityAction<T0, T1>> m_calls = new List<UnityAction<T0, T1>>();
-        public void AddListener(UnityAction<T0, T1> call) => m_calls.Add(call);
-        public void RemoveListener(UnityAction<T0, T1> call) => m_calls.Remove(call);
-        internal override void ClearListeners() => m_calls.Clear();
-        public void Invoke(T0 arg0, T1 arg1) { foreach (UnityAction<T0, T1> a in m_calls.ToArray()) a(arg0, arg1); }
     }
 }
 
@@ -107,35 +86,19 @@ namespace UnityEngine.UI
     {
         public virtual Color color { get; set; } = Color.white;
         public bool raycastTarget { get; set; } = true;
-        public virtual Material material { get; set; }
         public RectTransform rectTransform => transform as RectTransform;
     }
 
-    public class MaskableGraphic : Graphic
+    public class Image : Graphic
     {
-        public bool maskable { get; set; } = true;
-    }
-
-    public class Image : MaskableGraphic
-    {
-        public enum Type { Simple, Sliced, Tiled, Filled }
-        public enum FillMethod { Horizontal, Vertical, Radial90, Radial180, Radial360 }
         public Sprite sprite { get; set; }
-        public Sprite overrideSprite { get => m_override ?? sprite; set => m_override = value; }
-        private Sprite m_override;
-        public Type type { get; set; }
         public bool preserveAspect { get; set; }
-        public bool fillCenter { get; set; } = true;
-        public FillMethod fillMethod { get; set; } = FillMethod.Radial360;
-        public float fillAmount { get; set; } = 1f;
-        public void SetNativeSize() { if (sprite != null && rectTransform != null) rectTransform.sizeDelta = sprite.rect.size; }
     }
 
     public class Selectable : UIBehaviour
     {
         public bool interactable { get; set; } = true;
         public Graphic targetGraphic { get; set; }
-        public Image image { get => targetGraphic as Image; set => targetGraphic = value; }
         public bool IsInteractable() => interactable;
     }
 
@@ -147,11 +110,6 @@ namespace UnityEngine.UI
     }
 
     public class RectMask2D : UIBehaviour { }
-
-    public class Mask : UIBehaviour
-    {
-        public bool showMaskGraphic { get; set; } = true;
-    }
 
     // A vertical/horizontal scroll view: the content's anchored position is the scroll offset, kept within the content's
     // overflow of the viewport. The wheel scrolls every live, vertical scroll rect (the stand-in has no pointer).

@@ -5,13 +5,11 @@ using UnityEngine;
 
 public class Inventory
 {
-    public string m_name;
     public int m_width, m_height;
     public List<ItemDrop.ItemData> m_inventory = new List<ItemDrop.ItemData>();
 
     public Inventory(string name, Sprite bkg, int w, int h)
     {
-        m_name = name;
         m_width = w;
         m_height = h;
     }

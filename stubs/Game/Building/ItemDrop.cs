@@ -7,13 +7,12 @@ public class ItemDrop : MonoBehaviour
     [System.Serializable]
     public class ItemData
     {
-        public enum ItemType { None, Material, Consumable, OneHandedWeapon, TwoHandedWeapon, Torch, Misc, Tool }
+        public enum ItemType { Material, Misc, Tool }
 
         [System.Serializable]
         public class SharedData
         {
             public string m_name = "";
-            public string m_description = "";
             public ItemType m_itemType = ItemType.Material;
             public int m_maxStackSize = 1;
             public float m_weight = 1f;

@@ -28,11 +28,4 @@ public class MaterialMan
         values.Remove(nameID);
         if (values.Count == 0) m_values.Remove(go);
     }
-
-    // The value set on an object, if any (stub-only, so a test can see a tint).
-    public bool TryGetValue(GameObject go, int nameID, out Color value)
-    {
-        value = default;
-        return m_values.TryGetValue(go, out Dictionary<int, Color> values) && values.TryGetValue(nameID, out value);
-    }
 }

@@ -7,7 +7,7 @@ using UnityEngine;
 
 public class WearNTear : MonoBehaviour
 {
-    public enum MaterialType { Wood, Stone, Iron, HardWood, Marble }
+    public enum MaterialType { Wood, Stone, Iron, HardWood }
 
     // A loose piece of debris left by a destroyed piece (stub-only).
     public class Fragment : MonoBehaviour { }
@@ -83,7 +83,6 @@ public class WearNTear : MonoBehaviour
             case MaterialType.Stone: maxSupport = 1000f; minSupport = 100f; horizontalLoss = 1f; verticalLoss = 0.125f; break;
             case MaterialType.Iron: maxSupport = 1500f; minSupport = 20f; horizontalLoss = 0.07f; verticalLoss = 0.077f; break;
             case MaterialType.HardWood: maxSupport = 140f; minSupport = 10f; horizontalLoss = 0.1f; verticalLoss = 0.083f; break;
-            case MaterialType.Marble: maxSupport = 1500f; minSupport = 100f; horizontalLoss = 0.3f; verticalLoss = 0.075f; break;
             default: maxSupport = 100f; minSupport = 10f; horizontalLoss = 0.15f; verticalLoss = 0.1f; break;
         }
     }

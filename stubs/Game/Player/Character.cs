@@ -7,7 +7,7 @@ using UnityEngine;
 
 public class Character : MonoBehaviour
 {
-    public enum Faction { Players, AnimalsVeg, ForestMonsters, Undead, Demon, MountainMonsters, SeaMonsters, PlainsMonsters, Boss }
+    public enum Faction { Players, AnimalsVeg, ForestMonsters }
 
     // Metres a second while flying; running flies 2.5 times as fast.
     public static float m_debugFlySpeed = 20f;
@@ -53,7 +53,7 @@ public class Character : MonoBehaviour
             m_onGround = p.y <= floor + 0.01f && v.y <= 0f;
             if (m_onGround)
             {
-                if (v.y < -16f) Damage(new HitData { m_damage = (-v.y - 16f) * 4f, m_point = p });
+                if (v.y < -16f) Damage(new HitData { m_damage = (-v.y - 16f) * 4f });
                 v.y = jump ? 8f : 0f;
                 p.y = floor;
             }

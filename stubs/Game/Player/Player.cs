@@ -8,7 +8,7 @@ using UnityEngine;
 
 public class Player : Humanoid
 {
-    public enum RequirementMode { CanBuild, IsKnown, CanAlmostBuild }
+    public enum RequirementMode { CanBuild, IsKnown }
 
     public static Player m_localPlayer;
     public long m_playerID = 1;
@@ -130,7 +130,7 @@ public class Player : Humanoid
     public Piece GetHoveringPiece() { return m_hoveringPiece != null ? m_hoveringPiece : null; }
 
     // IsKnown: a known piece (all are in no-cost mode). CanBuild: the crafting station in range and,
-    // unless in no-cost mode, each resource in the inventory. CanAlmostBuild: some of each resource.
+    // unless in no-cost mode, each resource in the inventory.
     public bool HaveRequirements(Piece piece, RequirementMode mode)
     {
         if (piece == null) return false;
@@ -142,7 +142,7 @@ public class Player : Humanoid
         {
             if (req == null || req.m_resItem == null || req.m_amount <= 0) continue;
             int have = m_inventory.CountItems(req.m_resItem.m_itemData.m_shared.m_name);
-            if (mode == RequirementMode.CanBuild ? have < req.m_amount : have == 0) return false;
+            if (have < req.m_amount) return false;
         }
         return true;
     }

@@ -10,7 +10,6 @@ public class ZNet : MonoBehaviour
 	public static ZNet instance;
 	void Awake() { instance = this; }
 	void OnDestroy() { if (instance == this) instance = null; }
-	public bool IsServer() { return true; }
 }
 
 public class ZNetView : MonoBehaviour
@@ -35,25 +34,12 @@ public class ZDO
 	}
 
 	public float GetFloat(int hash, float defaultValue = 0f) { return Get(hash, defaultValue); }
-	public int GetInt(int hash, int defaultValue = 0) { return Get(hash, defaultValue); }
-	public long GetLong(int hash, long defaultValue = 0) { return Get(hash, defaultValue); }
-	public bool GetBool(int hash, bool defaultValue = false) { return Get(hash, defaultValue); }
-	public string GetString(int hash, string defaultValue = "") { return Get(hash, defaultValue); }
-	public Vector3 GetVec3(int hash, Vector3 defaultValue) { return Get(hash, defaultValue); }
 	public void Set(int hash, float value) { m_values[hash] = value; }
-	public void Set(int hash, int value) { m_values[hash] = value; }
-	public void Set(int hash, long value) { m_values[hash] = value; }
-	public void Set(int hash, bool value) { m_values[hash] = value; }
-	public void Set(int hash, string value) { m_values[hash] = value; }
-	public void Set(int hash, Vector3 value) { m_values[hash] = value; }
 }
 
 public static class ZDOVars
 {
 	public static readonly int s_fuel = Hash("fuel");
-	public static readonly int s_creator = Hash("creator");
-	public static readonly int s_health = Hash("health");
-	public static readonly int s_support = Hash("support");
 
 	// A hash that is the same on every run.
 	static int Hash(string s)
@@ -67,8 +53,6 @@ public static class ZDOVars
 public class HitData
 {
 	public float m_damage;
-	public Vector3 m_point;
-	public Vector3 m_dir;
 }
 
 // Drops its items where it stood when its object is destroyed (the destroyer calls OnDestroyed).

@@ -13,7 +13,6 @@ public class SpawnSystem : MonoBehaviour
 
 	public class SpawnData
 	{
-		public string m_name = "";
 		public GameObject m_prefab;
 		public int m_maxSpawned = 2;
 		public List<GameObject> m_spawned = new List<GameObject>();
@@ -117,7 +116,6 @@ public class RandomEvent
 	public string m_name;
 	public string m_startMessage;
 	public float m_duration = 30f;
-	public Vector3 m_pos;
 	public float m_time;
 }
 
@@ -160,7 +158,6 @@ public class RandEventSystem : MonoBehaviour
 	{
 		m_randomEvent = ev;
 		if (ev == null) return;
-		ev.m_pos = pos;
 		ev.m_time = 0;
 		if (Player.m_localPlayer != null) Player.m_localPlayer.Message(MessageHud.MessageType.Center, ev.m_startMessage);
 	}

@@ -29,7 +29,7 @@ public static class StubWorld
 		systems.AddComponent<RandEventSystem>();
 		int seed = 17;
 		foreach (var c in worldName) seed = seed * 31 + c;
-		WorldGenerator.Initialize(new World { m_name = worldName, m_seedName = worldName, m_seed = seed & 0xfffff });
+		WorldGenerator.Initialize(new World { m_name = worldName, m_seed = seed & 0xfffff });
 		GenerateAround(Vector3.zero, 2);
 
 		Get<Fireplace>(Place("fire_pit", -12, -12));
@@ -45,8 +45,8 @@ public static class StubWorld
 
 		GameObject enemy = Prefab("Greydwarf"), animal = Prefab("Deer");
 		var spawns = Get<SpawnSystem>(Place("SpawnSystem", 0, 40));
-		spawns.m_spawners.Add(new SpawnSystem.SpawnData { m_name = "Greydwarf", m_prefab = enemy });
-		spawns.m_spawners.Add(new SpawnSystem.SpawnData { m_name = "Deer", m_prefab = animal });
+		spawns.m_spawners.Add(new SpawnSystem.SpawnData { m_prefab = enemy });
+		spawns.m_spawners.Add(new SpawnSystem.SpawnData { m_prefab = animal });
 		Get<CreatureSpawner>(Place("Spawner_Greydwarf", -25, 40)).m_creaturePrefab = enemy;
 		var nest = Get<SpawnArea>(Place("Spawner_GreydwarfNest", 25, 40));
 		nest.m_prefabs.Add(new SpawnArea.SpawnData { m_prefab = enemy });

@@ -7,7 +7,6 @@ using UnityEngine;
 public class World
 {
 	public string m_name = "";
-	public string m_seedName = "";
 	public int m_seed;
 	public bool m_menu;
 }
@@ -25,8 +24,6 @@ public struct Vector2s : IEquatable<Vector2s>
 	public bool Equals(Vector2s o) { return x == o.x && y == o.y; }
 	public override bool Equals(object o) { return o is Vector2s && Equals((Vector2s)o); }
 	public override int GetHashCode() { return x * 65536 + y; }
-	public static bool operator ==(Vector2s a, Vector2s b) { return a.Equals(b); }
-	public static bool operator !=(Vector2s a, Vector2s b) { return !a.Equals(b); }
 	public override string ToString() { return "(" + x + ", " + y + ")"; }
 }
 

@@ -6,7 +6,7 @@ using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using UnityEngine;
 
-public enum GlobalKeys { NoBuildCost, NoCraftCost, NoPortals }
+public enum GlobalKeys { NoBuildCost }
 
 public class ZoneLocation
 {
