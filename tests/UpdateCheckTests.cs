@@ -9,7 +9,7 @@ using Xunit;
 public class UpdateCheckTests
 {
     // A fresh start of the plug-in against the stand-in site serving that version (none: no
-    // server), then the main menu, given a second of real time for the answer.
+    // server), then the main menu once the answer is in.
     static string MenuLine(string served)
     {
         Host.Log.Clear();
@@ -18,7 +18,10 @@ public class UpdateCheckTests
         UpdateCheck.Site = served != null ? site.Url : "http://127.0.0.1:9";
         Host.Load(File.ReadAllText(Host.ConfigFile));
         StubGame.ToMenu();
-        for (var clock = Stopwatch.StartNew(); clock.ElapsedMilliseconds < 1000; Thread.Sleep(20)) Host.Run(Host.Step);
+        // Until the site has answered (or, without one, the check has failed), then a little more.
+        for (var clock = Stopwatch.StartNew(); clock.ElapsedMilliseconds < 10000
+            && (served != null ? site.Answered == 0 : !Host.Log.Any(l => l.Contains("failed"))); Thread.Sleep(10)) Host.Run(Host.Step);
+        for (var clock = Stopwatch.StartNew(); clock.ElapsedMilliseconds < 300; Thread.Sleep(10)) Host.Run(Host.Step);
         UpdateCheck.Site = "http://127.0.0.1:9";
         return StubGame.Show().FirstOrDefault(l => l.StartsWith("Updates:"));
     }

@@ -217,6 +217,22 @@ namespace NorroVia
             _instance.StartCoroutine(Removing(player, pieces, what));
         }
 
+        // Removes one piece, nothing dropping; Wood Swap removes the pieces it replaces this way.
+        internal static void RemoveOne(Piece piece)
+        {
+            WearNTear wnt = piece.GetComponent<WearNTear>();
+            // Pieces with a WearNTear go through its Remove. The rest are destroyed
+            // through ZNetScene, when it exists.
+            if (wnt != null)
+            {
+                wnt.Remove(true);       // no drops
+            }
+            else if (ZNetScene.instance != null)
+            {
+                ZNetScene.instance.Destroy(piece.gameObject);
+            }
+        }
+
         static IEnumerator Removing(Player player, List<Piece> pieces, string what)
         {
             // Held for the whole removal, so Click and Remove turn new work away until the finally
@@ -237,17 +253,7 @@ namespace NorroVia
                     Mirror.Mirroring = true;
                     try
                     {
-                        WearNTear wnt = piece.GetComponent<WearNTear>();
-                        // Pieces with a WearNTear go through its Remove. The rest are destroyed
-                        // through ZNetScene, when it exists.
-                        if (wnt != null)
-                        {
-                            wnt.Remove(true);       // no drops
-                        }
-                        else if (ZNetScene.instance != null)
-                        {
-                            ZNetScene.instance.Destroy(piece.gameObject);
-                        }
+                        RemoveOne(piece);
                     }
                     finally { Mirror.Mirroring = mirrored; }
                     // Only non-null pieces count. For example, 250 pieces wait a frame after the

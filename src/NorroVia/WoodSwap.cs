@@ -105,15 +105,7 @@ namespace NorroVia
                     try
                     {
                         player.PlacePiece(fit.Piece, t.position + t.rotation * fit.Move, t.rotation * fit.Turn, false, false);
-                        WearNTear wnt = piece.GetComponent<WearNTear>();
-                        if (wnt != null)
-                        {
-                            wnt.Remove(true);       // no drops
-                        }
-                        else if (ZNetScene.instance != null)
-                        {
-                            ZNetScene.instance.Destroy(piece.gameObject);
-                        }
+                        RemoveBuilding.RemoveOne(piece);
                     }
                     finally { Mirror.Mirroring = mirrored; }
                     if (++swapped % PerFrame == 0)

@@ -8,6 +8,7 @@ using System.Net;
 using System.Net.Sockets;
 using System.Text;
 using System.Text.RegularExpressions;
+using System.Threading;
 using System.Threading.Tasks;
 
 namespace PackageSite
@@ -16,6 +17,9 @@ namespace PackageSite
     {
         readonly Dictionary<string, string> _latest = new Dictionary<string, string>();
         TcpListener _listener;
+
+        // How many requests it has answered, so a test knows when the answer is out.
+        public int Answered;
 
         // The base address to give the update check, e.g. "http://127.0.0.1:41234".
         public string Url { get; private set; }
@@ -68,6 +72,7 @@ namespace PackageSite
                     var headBytes = Encoding.ASCII.GetBytes(head);
                     stream.Write(headBytes, 0, headBytes.Length);
                     stream.Write(bytes, 0, bytes.Length);
+                    Interlocked.Increment(ref Answered);
                 }
                 catch (IOException) { }
             }
