@@ -34,8 +34,8 @@ namespace BepInEx
         public static string ConfigPath { get; set; } = Path.Combine(Directory.GetCurrentDirectory(), "config");
     }
 
-    // The metadata is read from the class's attribute when the component is made, the config
-    // file is opened, and the plug-in is listed in Chainloader.PluginInfos.
+    // The metadata is read from the class's attribute when the component is made and the config
+    // file is opened; the loader (the host) lists the plug-in in Chainloader.PluginInfos.
     public abstract class BaseUnityPlugin : MonoBehaviour
     {
         public ConfigFile Config { get; }
@@ -45,9 +45,6 @@ namespace BepInEx
         {
             var meta = (BepInPlugin)Attribute.GetCustomAttribute(GetType(), typeof(BepInPlugin));
             if (meta == null) throw new InvalidOperationException(GetType().Name + " has no BepInPlugin attribute");
-            if (!Bootstrap.Chainloader.PluginInfos.TryGetValue(meta.GUID, out var info))
-                Bootstrap.Chainloader.PluginInfos[meta.GUID] = info = new PluginInfo { Metadata = meta };
-            info.Instance = this;
             Logger = Logging.Logger.CreateLogSource(meta.Name);
             Config = new ConfigFile(Path.Combine(Paths.ConfigPath, meta.GUID + ".cfg"), true);
         }
