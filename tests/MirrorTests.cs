@@ -63,6 +63,48 @@ public class MirrorTests : IDisposable
     }
 
     [Fact]
+    public void The_line_key_on_a_piece_sets_the_line_through_its_middle_or_along_the_edge_nearer_the_aim()
+    {
+        Host.World("Creative");
+        Host.Place("woodwall", new Vector3(3, 36, 4));
+        StubGame.Select("woodwall");
+        BuildInput.Look(3, 37, 4);
+        BuildInput.Key(KeyCode.N);
+        Assert.StartsWith("Mirror line set through the middle of the Woodwall.", Host.LastMessage);
+        Host.Place("woodwall", new Vector3(5, 36, 4));
+        Assert.Equal(1, BuildInput.Count("woodwall", 1, 36, 4));
+        BuildInput.Look(3.9f, 37, 4);
+        BuildInput.Key(KeyCode.N);
+        Assert.StartsWith("Mirror line set along the edge of the Woodwall.", Host.LastMessage);
+        Assert.Equal(4, NorroVia.Mirror.Lines[0].Origin.x, 3);
+        // A second point within 0.2 m of the first is refused; the first stays set.
+        BuildInput.Look(0, 36, 3);
+        BuildInput.Key(KeyCode.N, KeyCode.LeftAlt);
+        BuildInput.Look(0, 36, 3.1f);
+        BuildInput.Key(KeyCode.N, KeyCode.LeftAlt);
+        Assert.Equal("The second point is too close to the first", Host.LastMessage);
+        BuildInput.Look(6, 36, 3);
+        BuildInput.Key(KeyCode.N, KeyCode.LeftAlt);
+        Assert.Equal(3, NorroVia.Mirror.Lines[1].Origin.z, 3);
+    }
+
+    [Fact]
+    public void The_lines_are_drawn_while_the_hammer_is_out_and_hidden_when_it_is_put_away()
+    {
+        Host.World("Creative");
+        Line(KeyCode.N, KeyCode.None);
+        EngineLoop.Step(Host.Step);
+        Assert.Equal(new[] { "line: (0.00, 36.05, -147.00) to (0.00, 36.05, 153.00)", "line: (0.00, 36.00, 3.00) to (0.00, 66.00, 3.00)" },
+            StubGame.Show().Where(l => l.StartsWith("line:")));
+        Host.Press(KeyCode.R);
+        EngineLoop.Step(Host.Step);
+        Assert.DoesNotContain(StubGame.Show(), l => l.StartsWith("line:"));
+        StubGame.Select("woodwall");
+        EngineLoop.Step(Host.Step);
+        Assert.Equal(2, StubGame.Show().Count(l => l.StartsWith("line:")));
+    }
+
+    [Fact]
     public void Two_lines_fill_the_four_quarters_once_each_and_with_the_setting_off_nothing_is_mirrored()
     {
         Host.World("Creative");
@@ -102,6 +144,51 @@ public class MirrorTests : IDisposable
         Assert.Equal(1, BuildInput.Count("woodwall", -5, 36, 4));
         Assert.Equal(4, Host.Placed().Count);
         Assert.Empty(EngineLoop.Errors);
+    }
+}
+
+// The mirror's geometry against the stand-in's prefabs and their snap points.
+public class MirrorGeometryTests
+{
+    static readonly NorroVia.Mirror.Line AlongZ = new NorroVia.Mirror.Line { Origin = new Vector3(1, 0, 0), Normal = Vector3.right };
+
+    [Fact]
+    public void A_line_reflects_points_across_itself_and_directions_without_its_origin()
+    {
+        Assert.Equal(2f, AlongZ.Side(new Vector3(3, 1, 2)));
+        Assert.Equal(new Vector3(-1, 1, 2), AlongZ.Pos(new Vector3(3, 1, 2)));
+        Assert.Equal(new Vector3(-1, 0, 1), AlongZ.Dir(new Vector3(1, 0, 1)));
+    }
+
+    // PlanFor's choice: a left-right symmetric piece stays itself, an asymmetric one becomes its
+    // mirror twin, or else is turned by its best symmetry (front-back, diagonal). Either way the
+    // image's snap points lie where the source's snap points are mirrored to.
+    [Theory]
+    [InlineData("woodwall", 30f, "woodwall")]
+    [InlineData("scale_wall_roof_26", 45f, "scale_wall_roof_26_flipped")]
+    [InlineData("wood_beam_26", 30f, "wood_beam_26")]
+    [InlineData("wood_roof_icorner", 90f, "wood_roof_icorner")]
+    public void Reflect_puts_the_piece_PlanFor_chooses_on_the_mirrored_snap_points(string prefab, float yaw, string image)
+    {
+        Host.World("Creative");
+        var source = new NorroVia.Mirror.Placement { Name = prefab, Pos = new Vector3(3, 36, 4), Rot = Quaternion.Euler(0, yaw, 0) };
+        var mirrored = NorroVia.Mirror.Reflect(source, AlongZ);
+        Assert.Equal(image, mirrored.Name);
+        var want = Snaps(source).Select(AlongZ.Pos).ToList();
+        foreach (var point in Snaps(mirrored)) Assert.Contains(want, w => Vector3.Distance(w, point) < 0.01f);
+    }
+
+    static System.Collections.Generic.IEnumerable<Vector3> Snaps(NorroVia.Mirror.Placement p) =>
+        NorroVia.Mirror.SnapsOf(NorroVia.Tools.PieceOf(p.Name)).Select(s => p.Pos + p.Rot * s);
+
+    [Fact]
+    public void SameSpot_takes_a_turn_onto_the_same_snap_points_but_not_another_turn_or_5_cm_off()
+    {
+        Host.World("Creative");
+        Vector3 at = new Vector3(3, 36, 4);
+        Assert.True(NorroVia.Mirror.SameSpot("woodwall", at, Quaternion.identity, at, Quaternion.Euler(0, 180, 0)));
+        Assert.False(NorroVia.Mirror.SameSpot("wood_beam_26", at, Quaternion.identity, at, Quaternion.Euler(0, 180, 0)));
+        Assert.False(NorroVia.Mirror.SameSpot("woodwall", at, Quaternion.identity, at + new Vector3(0.05f, 0, 0), Quaternion.identity));
     }
 }
 
@@ -155,6 +242,12 @@ public class StabilityMeterTests
         Assert.Equal("Stability 100% (100/100, needs 10)", Meter(0, 37, 3));
         Assert.Equal("Needs no support", Meter(3, 36.5f, 3));
         Assert.Null(Meter(-3, 36, 6));
+        // Building Tweaks' own meter, switched on, shows instead.
+        var tweaks = new GameObject("tweaks").AddComponent<FakeBuildingTweaks>();
+        BepInEx.Bootstrap.Chainloader.PluginInfos["test.buildingtweaks"] = new BepInEx.PluginInfo { Metadata = new BepInEx.BepInPlugin("test.buildingtweaks", "Building Tweaks", "1.0"), Instance = tweaks };
+        tweaks.StabilityMeter.Value = true;
+        try { Assert.Null(Meter(0, 37, 3)); }
+        finally { BepInEx.Bootstrap.Chainloader.PluginInfos.Remove("test.buildingtweaks"); UnityEngine.Object.DestroyImmediate(tweaks.gameObject); }
         Host.World("Creative", ("3 - Player", "Building stability", false));
         Host.Place("woodwall", new Vector3(0, 36, 3));
         Assert.Null(Meter(0, 37, 3));

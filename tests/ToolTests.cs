@@ -12,8 +12,8 @@ using Xunit;
 [BepInPlugin("test.buildingtweaks", "Building Tweaks", "1.0")]
 public class FakeBuildingTweaks : BaseUnityPlugin
 {
-    public BepInEx.Configuration.ConfigEntry<bool> BuildMaterials;
-    void Awake() { BuildMaterials = Config.Bind("General", "Build Materials", true, ""); }
+    public BepInEx.Configuration.ConfigEntry<bool> BuildMaterials, StabilityMeter;
+    void Awake() { BuildMaterials = Config.Bind("General", "Build Materials", true, ""); StabilityMeter = Config.Bind("General", "Stability Meter", false, ""); }
 }
 
 public class ToolTests
@@ -157,11 +157,28 @@ public class ToolTests
         Host.Place("woodwall", new Vector3(-3, 36, 2));
         Host.Use("Remove Building", new Vector3(2, 37, 2));
         Assert.Equal(3, Host.Placed().Count);
+        Assert.Contains("tinted: 2 pieces", StubGame.Show());
         Host.Press(KeyCode.Mouse0);
         Host.Run(0.5f);
         Assert.Equal("Removed 2 pieces", Host.LastMessage);
         Assert.Equal(new Vector3(-3, 36, 2), Host.Placed().Single().transform.position);
         Assert.DoesNotContain(UnityEngine.Object.FindObjectsByType<ItemDrop>(FindObjectsSortMode.None), d => d.gameObject.activeInHierarchy);
+    }
+
+    [Fact]
+    public void Remove_Building_takes_the_tint_off_after_5_seconds_and_a_later_click_lights_up_again()
+    {
+        Host.World("Creative");
+        Host.Place("woodwall", new Vector3(2, 36, 2));
+        Host.Use("Remove Building", new Vector3(2, 37, 2));
+        Assert.Equal("1 pieces lit up: click again within 5 seconds to remove them all", Host.LastMessage);
+        Host.Run(5f);
+        Assert.DoesNotContain(StubGame.Show(), l => l.StartsWith("tinted"));
+        int shown = MessageHud.Shown.Count;
+        Host.Press(KeyCode.Mouse0);
+        Host.Run(0.5f);
+        Assert.Equal("1 pieces lit up: click again within 5 seconds to remove them all", MessageHud.Shown[shown]);
+        Assert.Single(Host.Placed());
     }
 
     static string At(string prefab, float x, float y) => prefab + " " + new Vector3(x, y, 2);

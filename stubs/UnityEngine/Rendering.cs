@@ -261,6 +261,7 @@ namespace UnityEngine
         public bool useWorldSpace { get; set; } = true;
 
         public void SetPosition(int index, Vector3 p) => m_positions[index] = p;
+        public Vector3 GetPosition(int index) => m_positions[index];
         public void SetPositions(Vector3[] positions) { int n = Math.Min(positions.Length, m_positions.Length); Array.Copy(positions, m_positions, n); }
     }
 

@@ -14,7 +14,7 @@ public class MaterialMan
     static MaterialMan s_instance;
     public static MaterialMan instance { get { return s_instance ?? (s_instance = new MaterialMan()); } }
 
-    readonly Dictionary<GameObject, Dictionary<int, Color>> m_values = new Dictionary<GameObject, Dictionary<int, Color>>();
+    internal readonly Dictionary<GameObject, Dictionary<int, Color>> m_values = new Dictionary<GameObject, Dictionary<int, Color>>();
 
     public void SetValue(GameObject go, int nameID, Color value, bool cacheOnly = false)
     {

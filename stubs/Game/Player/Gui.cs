@@ -10,7 +10,7 @@ public static class ZInput
     static readonly Dictionary<string, KeyCode> Buttons = new Dictionary<string, KeyCode>
     {
         { "Jump", KeyCode.Space }, { "Attack", KeyCode.Mouse0 }, { "Remove", KeyCode.Mouse1 }, { "Run", KeyCode.LeftShift },
-        { "Crouch", KeyCode.LeftControl }, { "BuildMenu", KeyCode.Tab },
+        { "Crouch", KeyCode.LeftControl }, { "BuildMenu", KeyCode.Tab }, { "Hide", KeyCode.R },
         { "Forward", KeyCode.W }, { "Backward", KeyCode.S }, { "Left", KeyCode.A }, { "Right", KeyCode.D },
     };
 

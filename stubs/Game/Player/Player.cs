@@ -50,6 +50,8 @@ public class Player : Humanoid
         bool takeInput = TakeInput();
         m_run = takeInput && ZInput.GetButton("Run");
         UpdateBuildGuiInput();
+        // The hide key puts the tool in hand away.
+        if (takeInput && ZInput.GetButtonDown("Hide")) UnequipItem(GetRightItem());
         UpdatePlacement(takeInput, dt);
         Vector3 move = Vector3.zero;
         if (takeInput)

@@ -103,7 +103,8 @@ public static class StubGame
     }
 
     // What the screen shows: the main menu's lines, the messages of the last 5 seconds, the texts,
-    // buttons and text boxes under the HUD, and the hammer menu's tab with the selected piece.
+    // buttons and text boxes under the HUD, the lines drawn in the world, the pieces tinted, and
+    // the hammer menu's tab with the selected piece.
     public static List<string> Show()
     {
         var lines = new List<string>();
@@ -115,6 +116,12 @@ public static class StubGame
         for (int i = 0; i < MessageHud.Shown.Count && MessageHud.instance != null; i++)
             if (MessageHud.ShownAt[i] >= Time.time - 5f) lines.Add("message: " + MessageHud.Shown[i]);
         if (Hud.instance != null) Walk(Hud.instance.m_rootObject.transform, lines);
+        foreach (LineRenderer line in Object.FindObjectsByType<LineRenderer>(FindObjectsSortMode.None))
+            if (line.enabled && line.gameObject.activeInHierarchy && line.positionCount == 2)
+                lines.Add(string.Format(Inv, "line: {0} to {1}", line.GetPosition(0), line.GetPosition(1)));
+        int tinted = 0;
+        foreach (GameObject go in MaterialMan.instance.m_values.Keys) if (go != null) tinted++;
+        if (tinted > 0) lines.Add("tinted: " + tinted + " pieces");
         Player player = Player.m_localPlayer;
         if (player == null || !player.InPlaceMode()) return lines;
         var red = new HashSet<Piece>();
