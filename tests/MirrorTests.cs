@@ -127,9 +127,10 @@ public class MirrorTests : IDisposable
     [Fact]
     public void The_building_key_copies_the_aimed_side_across_the_line_clearing_what_stood_there()
     {
-        Host.World("Creative");
+        Host.World("Creative", ("3 - Player", "Iron inside timber", true));
         Host.Place("woodwall", new Vector3(3, 36, 4));
         Host.Place("woodwall", new Vector3(5, 36, 4));
+        Host.Place("stave_beam_2m", new Vector3(3, 38, 4));
         Host.Place("wood_beam", new Vector3(-4, 36, 4), 90);
         StubGame.Select("woodwall");
         BuildInput.Look(3, 37, 4);
@@ -139,10 +140,13 @@ public class MirrorTests : IDisposable
         BuildInput.Look(3, 37, 4);
         BuildInput.Key(KeyCode.N, KeyCode.LeftShift);
         Host.Run(0.5f);
-        Assert.Equal("Copied 2 pieces to the other side (cleared 1 there first; 2 in the building)", Host.LastMessage);
+        Assert.Equal("Copied 4 pieces to the other side (cleared 1 there first; 4 in the building)", Host.LastMessage);
         Assert.Equal(1, BuildInput.Count("woodwall", -3, 36, 4));
         Assert.Equal(1, BuildInput.Count("woodwall", -5, 36, 4));
-        Assert.Equal(4, Host.Placed().Count);
+        // The beam's core is copied with it, and the copied beam gets no second one.
+        Assert.Equal(1, BuildInput.Count("woodiron_beam", -3, 38, 4));
+        Assert.Equal(1, BuildInput.Count("woodiron_beam", 3, 38, 4));
+        Assert.Equal(8, Host.Placed().Count);
         Assert.Empty(EngineLoop.Errors);
     }
 }

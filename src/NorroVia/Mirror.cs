@@ -1081,8 +1081,11 @@ namespace NorroVia;
                         continue;
                     }
                     // Without Mirroring set, the PlacePiece postfix would place the images of each
-                    // copied piece a second time.
+                    // copied piece a second time; the iron cores are copied with the building, so
+                    // they are paused as for a paste.
                     Mirroring = true;
+                    bool wasPaused = IronCores.Paused;
+                    IronCores.Paused = true;
                     try
                     {
                         player.PlacePiece(image, target.Pos, target.Rot, false, false);
@@ -1090,6 +1093,7 @@ namespace NorroVia;
                     finally
                     {
                         Mirroring = false;
+                        IronCores.Paused = wasPaused;
                     }
                     if (++copied % 40 == 0)
                     {
