@@ -96,6 +96,20 @@ static class Program
                 if (!StubGame.Place(a[0], new Vector3(F(a[1]), F(a[2]), F(a[3])), a.Length > 4 ? F(a[4]) : 0))
                     System.Console.WriteLine("not placed: " + a[0]);
                 break;
+            case "give":
+                GameObject item = ObjectDB.instance.GetItemPrefab(a[0]);
+                if (item == null) { System.Console.WriteLine("no such item: " + a[0]); return; }
+                Inventory into = player.GetInventory();
+                if (a.Length > 4)
+                {
+                    var at = new Vector3(F(a[2]), F(a[3]), F(a[4]));
+                    var chest = UnityEngine.Object.FindObjectsByType<Container>(FindObjectsSortMode.None).Where(c => c.gameObject.activeInHierarchy)
+                        .OrderBy(c => Vector3.Distance(c.transform.position, at)).FirstOrDefault();
+                    if (chest == null) { System.Console.WriteLine("no chest"); return; }
+                    into = chest.GetInventory();
+                }
+                into.AddItem(item, int.Parse(a[1]));
+                break;
             case "scroll": Input.Scroll(F(a[0])); break;
             case "type": TextInput.instance.Submit(rest); break;
             case "press":
@@ -146,7 +160,8 @@ static class Program
     // The open window's parts, under the HUD.
     static T[] UI<T>() where T : Component => Hud.instance.m_rootObject.GetComponentsInChildren<T>();
 
-    static string Label(Button button) => button.GetComponentInChildren<TMP_Text>()?.text;
+    // The label as `show` prints it, markup left out.
+    static string Label(Button button) => StubGame.Plain(button.GetComponentInChildren<TMP_Text>()?.text ?? "");
 
     // What the player was told since the last command.
     static void Messages()

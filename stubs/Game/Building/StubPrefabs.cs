@@ -40,7 +40,7 @@ public static class StubPrefabs
         Object.DontDestroyOnLoad(main);
         main.AddComponent<ZNetScene>();
         main.AddComponent<ObjectDB>();
-        s_blank = new Texture2D(64, 64);
+        s_blank = new Texture2D(64, 64) { name = "blank" };
         s_materials.Clear();
 
         ZNetScene.instance.AddPrefab(Prefab("vfx_Place_wood"));

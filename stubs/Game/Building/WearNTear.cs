@@ -9,8 +9,10 @@ public class WearNTear : MonoBehaviour
 {
     public enum MaterialType { Wood, Stone, Iron, HardWood }
 
-    // A loose piece of debris left by a destroyed piece (stub-only).
+    // A loose piece of debris left by a destroyed piece, and the effect objects destroyed pieces
+    // made (stub-only).
     public class Fragment : MonoBehaviour { }
+    public static readonly List<GameObject> s_effects = new List<GameObject>();
 
     static readonly List<WearNTear> s_allInstances = new List<WearNTear>();
     static readonly Collider[] s_hits = new Collider[128];
@@ -172,7 +174,7 @@ public class WearNTear : MonoBehaviour
         if (this == null) return;
         if (!blockDrop && m_piece != null) m_piece.DropResources();
         if (!blockDrop) GetComponent<DropOnDestroyed>()?.OnDestroyed();
-        if (m_destroyedEffect != null) m_destroyedEffect.Create(transform.position, transform.rotation);
+        if (m_destroyedEffect != null) s_effects.AddRange(m_destroyedEffect.Create(transform.position, transform.rotation));
         RPC_CreateFragments(0L);
         if (ZNetScene.instance != null) ZNetScene.instance.Destroy(gameObject);
         else Object.Destroy(gameObject);

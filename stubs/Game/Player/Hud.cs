@@ -1,6 +1,6 @@
 // Stand-ins for the game's HUD classes: Hud (the root the UI is built under, the crosshair, the
-// hovered piece's name, the build menu), BuildUi and BuildUiPieceButton (the build menu's piece
-// icons, tinted red when the player cannot build the piece), MessageHud (the player's messages)
+// hovered piece's name, the build menu, the piece icons), BuildUi and BuildUiPieceButton (the build
+// menu's piece icons, tinted red when the player cannot build the piece), MessageHud (the player's messages)
 // and GameCamera (the third-person camera behind the player's head, pulled in front of what
 // blocks it and kept above the water; it captures the mouse).
 using System.Collections.Generic;
@@ -44,9 +44,27 @@ public class Hud : MonoBehaviour
         Player player = Player.m_localPlayer;
         Piece hover = player != null && player.InPlaceMode() ? player.GetHoveringPiece() : null;
         m_hoverName.text = hover != null ? Localization.instance.Localize(hover.m_name) : "";
+        if (IsPieceSelectionVisible() && (player == null || !player.InPlaceMode())) TogglePieceSelection();
+        UpdatePieceIcons(IsPieceSelectionVisible() ? player.m_buildPieces.GetPiecesInSelectedCategory() : new List<Piece>());
         if (!IsPieceSelectionVisible()) return;
-        if (player == null || !player.InPlaceMode()) { TogglePieceSelection(); return; }
         foreach (BuildUiPieceButton button in m_buildUi.m_pieceButtons) button.UpdateRequirements();
+    }
+
+    // The piece icons of the selected category while the selection is open, tinted as the build
+    // menu's (red where the player cannot build the piece).
+    void UpdatePieceIcons(List<Piece> pieces)
+    {
+        for (int i = m_pieceIcons.Count - 1; i >= pieces.Count; i--)
+        {
+            Destroy(m_pieceIcons[i].m_icon.gameObject);
+            m_pieceIcons.RemoveAt(i);
+        }
+        for (int i = 0; i < pieces.Count; i++)
+        {
+            if (i == m_pieceIcons.Count) m_pieceIcons.Add(new PieceIconData { m_icon = UiObject("PieceIcon", m_rootObject.transform).AddComponent<Image>() });
+            m_pieceIcons[i].m_icon.sprite = pieces[i].m_icon;
+            m_pieceIcons[i].m_icon.color = Player.m_localPlayer.HaveRequirements(pieces[i], Player.RequirementMode.CanBuild) ? Color.white : new Color(1f, 0.3f, 0.3f);
+        }
     }
 
     public static bool IsPieceSelectionVisible()

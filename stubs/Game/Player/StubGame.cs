@@ -133,7 +133,11 @@ public static class StubGame
             names.Add(Localization.instance.Localize(piece.m_name) + (red.Contains(piece) ? " (red)" : ""));
         lines.Add("hammer menu" + (Hud.IsPieceSelectionVisible() ? " (open)" : "") + ", " + player.m_buildPieces.m_selectedCategory + ": " + string.Join(", ", names.ToArray()));
         Piece selected = player.GetSelectedPiece();
-        lines.Add("selected: " + (selected != null ? Localization.instance.Localize(selected.m_name) + " (" + selected.name + ")" : "none"));
+        Texture2D icon = selected != null && selected.m_icon != null ? selected.m_icon.texture : null;
+        lines.Add("selected: " + (selected != null ? Localization.instance.Localize(selected.m_name) + " (" + selected.name + ")" : "none")
+            + (icon != null ? ", icon " + icon.name + " " + icon.width + "x" + icon.height : ""));
+        if (Hud.IsPieceSelectionVisible())
+            lines.Add("piece icons: " + Hud.instance.m_pieceIcons.Count + " (" + Hud.instance.m_pieceIcons.FindAll(i => i.m_icon.color != Color.white).Count + " red)");
         return lines;
     }
 
@@ -167,7 +171,7 @@ public static class StubGame
         if (row.Count > 0) lines.Add(string.Join(" | ", row.ToArray()));
     }
 
-    static string Plain(string text) { return Regex.Replace(text, "<[^>]*>", ""); }
+    public static string Plain(string text) { return Regex.Replace(text, "<[^>]*>", ""); }
 
     // The player: where, flying, god mode, stamina, no-cost mode, reach, inventory.
     public static List<string> Status()

@@ -113,7 +113,8 @@ public static class StubWorld
 			c.m_locations.Count > 0 ? string.Join(" ", c.m_locations.ToArray()) : "none", c.m_grass);
 	}
 
-	// The host's `status`: time, weather, fog, a running event, the stations within 30 m and the creatures.
+	// The host's `status`: time, weather, fog, a running event, the stations within 30 m, the
+	// creatures, the items lying about and the debris of destroyed pieces.
 	public static List<string> Status(Vector3 near)
 	{
 		var lines = new List<string>();
@@ -140,6 +141,24 @@ public static class StubWorld
 		var list = new List<string>();
 		foreach (var kv in counts) list.Add(kv.Key + " " + kv.Value);
 		lines.Add("creatures: " + (list.Count > 0 ? string.Join(", ", list.ToArray()) : "none"));
+		var items = new SortedDictionary<string, int>();
+		int fragments = 0;
+		foreach (var go in Objects)
+		{
+			if (go == null) continue;
+			if (go.GetComponent<WearNTear.Fragment>() != null) fragments++;
+			var drop = go.GetComponent<ItemDrop>();
+			if (drop == null) continue;
+			var item = Localization.instance.Localize(drop.m_itemData.m_shared.m_name);
+			int n;
+			items.TryGetValue(item, out n);
+			items[item] = n + drop.m_itemData.m_stack;
+		}
+		list.Clear();
+		foreach (var kv in items) list.Add(kv.Key + " x" + kv.Value);
+		lines.Add("lying about: " + (list.Count > 0 ? string.Join(", ", list.ToArray()) : "nothing"));
+		WearNTear.s_effects.RemoveAll(e => e == null);
+		lines.Add("debris: " + fragments + " fragments, " + WearNTear.s_effects.Count + " effects");
 		return lines;
 	}
 }
