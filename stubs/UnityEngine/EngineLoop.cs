@@ -192,7 +192,6 @@ namespace UnityEngine
             GameObject go = new GameObject(source.name, false);
             go.layer = source.layer;
             go.tag = source.tag;
-            go.isStatic = source.isStatic;
             go.m_active = source.m_active;
             map[source] = go;
             foreach (Component c in source.m_components)

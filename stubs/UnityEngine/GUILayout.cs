@@ -6,9 +6,7 @@ namespace UnityEngine
 {
     public sealed class GUILayoutOption
     {
-        internal readonly string m_kind;
-        internal readonly object m_value;
-        internal GUILayoutOption(string kind, object value) { m_kind = kind; m_value = value; }
+        internal GUILayoutOption(string kind, object value) { }
     }
 
     public static class GUILayout

@@ -1,4 +1,4 @@
-// Stand-in for the Unity engine's object model: Object, GameObject, Component, Behaviour, MonoBehaviour, ScriptableObject,
+// Stand-in for the Unity engine's object model: Object, GameObject, Component, Behaviour, MonoBehaviour,
 // coroutines and attributes. Destroy takes effect at once; Instantiate copies a hierarchy and remaps its internal references.
 using System;
 using System.Collections;
@@ -61,10 +61,6 @@ namespace UnityEngine
         }
     }
 
-    public class ScriptableObject : Object
-    {
-    }
-
     public sealed class GameObject : Object
     {
         [NonSerialized] internal readonly List<Component> m_components = new List<Component>();
@@ -92,7 +88,6 @@ namespace UnityEngine
         public Transform transform => m_transform;
         public int layer { get; set; }
         public string tag { get; set; } = "Untagged";
-        public bool isStatic { get; set; }
         public bool CompareTag(string t) => tag == t;
         public bool activeSelf => m_active;
         public bool activeInHierarchy
@@ -271,16 +266,13 @@ namespace UnityEngine
         }
     }
 
-    public class YieldInstruction { }
-
-    public sealed class Coroutine : YieldInstruction
+    public sealed class Coroutine
     {
-        internal readonly IEnumerator m_root;
         private readonly Stack<IEnumerator> m_stack = new Stack<IEnumerator>();
         private Coroutine m_waitFor;
         internal bool m_done;
 
-        internal Coroutine(IEnumerator routine) { m_root = routine; m_stack.Push(routine); }
+        internal Coroutine(IEnumerator routine) { m_stack.Push(routine); }
 
         // Runs the routine up to its next yield; a nested IEnumerator runs inside it, a nested Coroutine is waited for.
         internal void Advance()

@@ -36,7 +36,7 @@ namespace UnityEngine
 
     public struct RaycastHit
     {
-        public Vector3 point, normal;
+        public Vector3 point;
         public float distance;
         internal Collider m_Collider;
         public Collider collider => m_Collider;
@@ -130,34 +130,17 @@ namespace UnityEngine
         public bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance)
         {
             hitInfo = default(RaycastHit);
-            if (!Hit(ray, maxDistance, out float d, out Vector3 normal) || d > maxDistance) return false;
-            hitInfo = new RaycastHit { m_Collider = this, distance = d, point = ray.GetPoint(d), normal = normal };
+            if (!Hit(ray, maxDistance, out float d) || d > maxDistance) return false;
+            hitInfo = new RaycastHit { m_Collider = this, distance = d, point = ray.GetPoint(d) };
             return true;
         }
 
-        internal virtual bool Hit(Ray ray, float maxDistance, out float distance, out Vector3 normal)
+        internal virtual bool Hit(Ray ray, float maxDistance, out float distance)
         {
             Bounds b = bounds;
-            normal = Vector3.up;
             distance = 0f;
             if (b.Contains(ray.origin) || !b.IntersectRay(ray, out distance)) return false;
-            normal = BoxNormal(ray.GetPoint(distance) - b.center, b.extents);
             return true;
-        }
-
-        // The face normal of a box (centred at zero, given extents) nearest to a point on it.
-        internal static Vector3 BoxNormal(Vector3 p, Vector3 extents)
-        {
-            int axis = 0;
-            float best = -1f;
-            for (int i = 0; i < 3; i++)
-            {
-                float e = extents[i] > 1E-6f ? Mathf.Abs(p[i]) / extents[i] : 0f;
-                if (e > best) { best = e; axis = i; }
-            }
-            Vector3 n = Vector3.zero;
-            n[axis] = Mathf.Sign(p[axis]);
-            return n;
         }
     }
 
@@ -177,12 +160,11 @@ namespace UnityEngine
         }
 
         // Rays are tested in the box's own space, so rotated boxes are hit exactly.
-        internal override bool Hit(Ray ray, float maxDistance, out float distance, out Vector3 normal)
+        internal override bool Hit(Ray ray, float maxDistance, out float distance)
         {
             Transform t = transform;
             Ray local = new Ray(t.InverseTransformPoint(ray.origin), Vector3.forward);
             Vector3 dir = t.InverseTransformVector(ray.direction);
-            normal = Vector3.up;
             distance = 0f;
             float len = dir.magnitude;
             if (len < 1E-9f) return false;
@@ -190,7 +172,6 @@ namespace UnityEngine
             Bounds box = new Bounds(center, size);
             if (box.Contains(local.origin) || !box.IntersectRay(local, out float d)) return false;
             distance = d / len;
-            normal = t.rotation * BoxNormal(local.GetPoint(d) - center, box.extents);
             return true;
         }
     }

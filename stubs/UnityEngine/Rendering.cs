@@ -6,17 +6,17 @@ using UnityEngine.Rendering;
 
 namespace UnityEngine.Rendering
 {
-    public enum ShadowCastingMode { Off, On, TwoSided, ShadowsOnly }
+    public enum ShadowCastingMode { Off, On }
 }
 
 namespace UnityEngine
 {
-    public enum TextureFormat { Alpha8 = 1, ARGB4444 = 2, RGB24 = 3, RGBA32 = 4, ARGB32 = 5, RGB565 = 7, R16 = 9, DXT1 = 10, DXT5 = 12, BGRA32 = 14, RGBAFloat = 20 }
-    public enum RenderTextureFormat { ARGB32 = 0, Depth = 1, ARGBHalf = 2, Default = 7, ARGBFloat = 11, R8 = 16, DefaultHDR = 9 }
-    public enum RenderTextureReadWrite { Default, Linear, sRGB }
-    public enum TextureWrapMode { Repeat, Clamp, Mirror, MirrorOnce }
-    public enum CameraClearFlags { Skybox = 1, Color = 2, SolidColor = 2, Depth = 3, Nothing = 4 }
-    public enum SpriteMeshType { FullRect, Tight }
+    public enum TextureFormat { RGB24 = 3, RGBA32 = 4, RGB565 = 7 }
+    public enum RenderTextureFormat { ARGB32 = 0, Default = 7 }
+    public enum RenderTextureReadWrite { Default }
+    public enum TextureWrapMode { Repeat, Clamp }
+    public enum CameraClearFlags { Skybox = 1, SolidColor = 2 }
+    public enum SpriteMeshType { Tight }
 
     public class UnityException : Exception { public UnityException(string message) : base(message) { } }
 
@@ -131,15 +131,11 @@ namespace UnityEngine
     public class RenderTexture : Texture
     {
         public static RenderTexture active { get; set; }
-        public int depth { get; set; }
-        public RenderTextureFormat format { get; set; }
 
         public RenderTexture(int width, int height, int depth, RenderTextureFormat format)
         {
             m_width = width;
             m_height = height;
-            this.depth = depth;
-            this.format = format;
         }
 
         public bool Create() { if (m_pixels == null || m_pixels.Length != m_width * m_height) Allocate(m_width, m_height); return true; }
@@ -183,14 +179,11 @@ namespace UnityEngine
         public Texture2D texture { get; private set; }
         public Rect rect { get; private set; }
         public Rect textureRect => rect;
-        public Vector2 pivot { get; private set; }
-        public float pixelsPerUnit { get; private set; }
 
-        // The pivot is given relative to the rectangle (0..1) and read back in pixels.
         public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit = 100f, uint extrude = 0, SpriteMeshType meshType = SpriteMeshType.Tight)
         {
             if (texture == null) throw new ArgumentNullException(nameof(texture));
-            return new Sprite { texture = texture, rect = rect, pivot = new Vector2(pivot.x * rect.width, pivot.y * rect.height), pixelsPerUnit = pixelsPerUnit };
+            return new Sprite { texture = texture, rect = rect };
         }
     }
 
@@ -208,15 +201,11 @@ namespace UnityEngine
     public class Material : Object
     {
         private Dictionary<string, object> m_props = new Dictionary<string, object>();
-        public Shader shader { get; set; }
-        public int renderQueue { get; set; } = -1;
 
-        public Material(Shader shader) { this.shader = shader; name = shader != null ? shader.name : ""; }
+        public Material(Shader shader) { name = shader != null ? shader.name : ""; }
         public Material(Material source)
         {
-            shader = source.shader;
             name = source.name;
-            renderQueue = source.renderQueue;
             m_props = new Dictionary<string, object>(source.m_props);
         }
 
@@ -275,15 +264,10 @@ namespace UnityEngine
         public float fieldOfView { get; set; } = 60f;
         public float nearClipPlane { get; set; } = 0.3f;
         public float farClipPlane { get; set; } = 1000f;
-        public bool orthographic { get; set; }
-        public float orthographicSize { get; set; } = 5f;
         public int cullingMask { get; set; } = -1;
         public CameraClearFlags clearFlags { get; set; } = CameraClearFlags.Skybox;
         public Color backgroundColor { get; set; } = new Color(0.19f, 0.3f, 0.47f, 0f);
         public RenderTexture targetTexture { get; set; }
-        public float depth { get; set; }
-        public bool allowHDR { get; set; } = true;
-        public bool allowMSAA { get; set; } = true;
         public int pixelWidth => targetTexture != null ? targetTexture.width : Screen.width;
         public int pixelHeight => targetTexture != null ? targetTexture.height : Screen.height;
         public float aspect { get => m_aspect > 0f ? m_aspect : (float)pixelWidth / pixelHeight; set => m_aspect = value; }
@@ -292,9 +276,9 @@ namespace UnityEngine
         public void CopyFrom(Camera other)
         {
             fieldOfView = other.fieldOfView; nearClipPlane = other.nearClipPlane; farClipPlane = other.farClipPlane;
-            orthographic = other.orthographic; orthographicSize = other.orthographicSize; cullingMask = other.cullingMask;
-            clearFlags = other.clearFlags; backgroundColor = other.backgroundColor; depth = other.depth; m_aspect = other.m_aspect;
-            allowHDR = other.allowHDR; allowMSAA = other.allowMSAA; targetTexture = other.targetTexture;
+            cullingMask = other.cullingMask;
+            clearFlags = other.clearFlags; backgroundColor = other.backgroundColor; m_aspect = other.m_aspect;
+            targetTexture = other.targetTexture;
             transform.SetPositionAndRotation(other.transform.position, other.transform.rotation);
         }
 

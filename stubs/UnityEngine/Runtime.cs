@@ -10,10 +10,9 @@ namespace UnityEngine
         private static readonly Stopwatch s_clock = Stopwatch.StartNew();
         public static float time { get; private set; }
         public static float deltaTime { get; private set; }
-        public static int frameCount { get; private set; }
         public static float realtimeSinceStartup => (float)s_clock.Elapsed.TotalSeconds;
 
-        internal static void Advance(float dt) { deltaTime = dt; time += dt; frameCount++; }
+        internal static void Advance(float dt) { deltaTime = dt; time += dt; }
     }
 
     public static class Input
@@ -23,8 +22,6 @@ namespace UnityEngine
         private static float s_scroll;
 
         public static Vector2 mouseScrollDelta => new Vector2(0f, s_scroll);
-        // Stub-only setter: the characters typed during the next frame.
-        public static string inputString { get; set; } = "";
 
         // Stub-only: the key is down until the end of the next frame (GetKeyDown and GetKey true during it).
         public static void Press(KeyCode key) => s_down.Add(key);
@@ -41,7 +38,6 @@ namespace UnityEngine
         {
             s_down.Clear();
             s_scroll = 0f;
-            inputString = "";
         }
 
         public static bool GetKey(KeyCode key) => s_held.Contains(key) || s_down.Contains(key);
@@ -68,7 +64,7 @@ namespace UnityEngine
         Mouse0 = 323, Mouse1, Mouse2, Mouse3, Mouse4, Mouse5, Mouse6,
     }
 
-    public enum CursorLockMode { None, Locked, Confined }
+    public enum CursorLockMode { None, Locked }
 
     public static class Cursor
     {

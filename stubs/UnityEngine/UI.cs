@@ -98,7 +98,6 @@ namespace UnityEngine.UI
     public class Selectable : UIBehaviour
     {
         public bool interactable { get; set; } = true;
-        public Graphic targetGraphic { get; set; }
         public bool IsInteractable() => interactable;
     }
 
@@ -106,7 +105,6 @@ namespace UnityEngine.UI
     {
         public class ButtonClickedEvent : UnityEvent { }
         public ButtonClickedEvent onClick { get; set; } = new ButtonClickedEvent();
-        private void Awake() { if (targetGraphic == null) targetGraphic = GetComponent<Graphic>(); }
     }
 
     public class RectMask2D : UIBehaviour { }
@@ -116,14 +114,12 @@ namespace UnityEngine.UI
     [RequireComponent(typeof(RectTransform))]
     public class ScrollRect : UIBehaviour
     {
-        public enum MovementType { Unrestricted, Elastic, Clamped }
         public class ScrollRectEvent : UnityEvent<Vector2> { }
 
         public RectTransform content { get; set; }
         public RectTransform viewport { get; set; }
         public bool horizontal { get; set; } = true;
         public bool vertical { get; set; } = true;
-        public MovementType movementType { get; set; } = MovementType.Elastic;
         public float scrollSensitivity { get; set; } = 1f;
         public ScrollRectEvent onValueChanged { get; set; } = new ScrollRectEvent();
 
@@ -144,11 +140,8 @@ namespace UnityEngine.UI
 
         private void SetContent(Vector2 p)
         {
-            if (movementType != MovementType.Unrestricted)
-            {
-                p.y = Mathf.Clamp(p.y, 0f, Overflow(1));
-                p.x = Mathf.Clamp(p.x, -Overflow(0), 0f);
-            }
+            p.y = Mathf.Clamp(p.y, 0f, Overflow(1));
+            p.x = Mathf.Clamp(p.x, -Overflow(0), 0f);
             if (p == content.anchoredPosition) return;
             content.anchoredPosition = p;
             onValueChanged.Invoke(new Vector2(0f, verticalNormalizedPosition));

@@ -24,7 +24,6 @@ public class Inventory
         item.m_dropPrefab = prefab;
         item.m_stack = amount;
         item.m_durability = item.GetMaxDurability();
-        item.m_equipped = false;
         return AddItem(item);
     }
 

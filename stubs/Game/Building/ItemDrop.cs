@@ -26,7 +26,6 @@ public class ItemDrop : MonoBehaviour
         public SharedData m_shared = new SharedData();
         public int m_stack = 1;
         public float m_durability = 100f;
-        public bool m_equipped;
         public GameObject m_dropPrefab;
 
         public ItemData Clone() { return (ItemData)MemberwiseClone(); }

@@ -6,7 +6,7 @@ using UnityEngine;
 
 public class Piece : MonoBehaviour
 {
-    public enum PieceCategory { Misc, Crafting, BuildingWorkbench, BuildingStonecutter, Furniture, Max }
+    public enum PieceCategory { Misc, Crafting, BuildingWorkbench, Furniture, Max }
 
     [System.Serializable]
     public class Requirement

@@ -14,7 +14,6 @@ public class Character : MonoBehaviour
     public Faction m_faction = Faction.AnimalsVeg;
     public float m_health = 100f;
     public Rigidbody m_body;
-    public ZNetView m_nview;
     public bool m_run;
     protected bool m_debugFly, m_onGround;
     const float Gravity = 20f;
@@ -22,7 +21,6 @@ public class Character : MonoBehaviour
     protected virtual void Awake()
     {
         m_body = GetComponent<Rigidbody>();
-        m_nview = GetComponent<ZNetView>();
     }
 
     protected virtual void Update() { UnderWorldCheck(Time.deltaTime); }
@@ -121,14 +119,12 @@ public class Humanoid : Character
         if (item == null || !m_inventory.GetAllItems().Contains(item)) return false;
         if (m_rightItem != null) UnequipItem(m_rightItem);
         m_rightItem = item;
-        item.m_equipped = true;
         return true;
     }
 
     public virtual void UnequipItem(ItemDrop.ItemData item)
     {
         if (item == null || item != m_rightItem) return;
-        item.m_equipped = false;
         m_rightItem = null;
     }
 }
