@@ -103,9 +103,11 @@ namespace NorroVia
             }
         }
 
-        // A copy loaded over this one registers its own tools: these leave the table and the list.
         static PieceTable HammerTable => ObjectDB.instance?.GetItemPrefab("Hammer")?.GetComponent<ItemDrop>()?.m_itemData?.m_shared?.m_buildPieces;
 
+        // A copy loaded over this one destroys it and registers its own tools: this copy's tool pieces
+        // leave the hammer's table and its tools are forgotten. The player's list of available pieces
+        // is not made again here.
         void OnDestroy()
         {
             PieceTable table = HammerTable;
