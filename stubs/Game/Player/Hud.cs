@@ -63,7 +63,7 @@ public class Hud : MonoBehaviour
         {
             if (i == m_pieceIcons.Count) m_pieceIcons.Add(new PieceIconData { m_icon = UiObject("PieceIcon", m_rootObject.transform).AddComponent<Image>() });
             m_pieceIcons[i].m_icon.sprite = pieces[i].m_icon;
-            m_pieceIcons[i].m_icon.color = Player.m_localPlayer.HaveRequirements(pieces[i], Player.RequirementMode.CanBuild) ? Color.white : new Color(1f, 0.3f, 0.3f);
+            m_pieceIcons[i].m_icon.color = BuildUiPieceButton.Tint(pieces[i]);
         }
     }
 
@@ -113,11 +113,14 @@ public class BuildUiPieceButton : MonoBehaviour
     public Piece m_piece;
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void UpdateRequirements()
+    public void UpdateRequirements() { m_icon.color = Tint(m_piece); }
+
+    // White where the local player can build the piece, red where not.
+    internal static Color Tint(Piece piece)
     {
         Player player = Player.m_localPlayer;
-        bool can = player != null && player.HaveRequirements(m_piece, Player.RequirementMode.CanBuild);
-        m_icon.color = can ? Color.white : new Color(1f, 0.3f, 0.3f);
+        bool can = player != null && player.HaveRequirements(piece, Player.RequirementMode.CanBuild);
+        return can ? Color.white : new Color(1f, 0.3f, 0.3f);
     }
 }
 
