@@ -51,10 +51,10 @@ namespace NorroVia
 		static ConfigEntry<float> _timeOfDay;
 		static ConfigEntry<KeyboardShortcut> _laterKey, _earlierKey;
 		/// <summary>
-		/// True while this code is holding the time or the weather, so switching a setting off
-		/// releases the game's override once and then leaves it alone.
+		/// True while this code is holding the time, the weather, free building or god mode, so
+		/// switching a setting off releases the game's override once and then leaves it alone.
 		/// </summary>
-		static bool _heldTime, _heldWeather;
+		static bool _heldTime, _heldWeather, _heldCost, _heldGod;
 		static ConfigEntry<bool> _stamina, _noDrops, _noDebris, _freeFuel, _stability, _stabilityValue, _stillStations, _noRaids, _buildStability;
 		static ConfigEntry<float> _buildDistance;
 		/// <summary>
@@ -242,7 +242,7 @@ namespace NorroVia
 			// switches every patch off.
 			_active = IsCreative(world);
 			_gaveHammer = false;
-			_heldTime = _heldWeather = false;
+			_heldTime = _heldWeather = _heldCost = _heldGod = false;
 			if (_active)
 				BepInEx.Logging.Logger.CreateLogSource(Name).LogInfo(string.Format("creative world '{0}': flat {1} m around ({2}, {3}) at {4} m", world.m_name, _r, _cx, _cz, _h));
 		}
@@ -563,7 +563,15 @@ namespace NorroVia
 			_timer = 0;
 
 			if (_noCost.Value && !player.m_noPlacementCost)
+			{
 				player.SetNoPlacementCost(true);
+				_heldCost = true;
+			}
+			else if (!_noCost.Value && _heldCost)
+			{
+				player.SetNoPlacementCost(false);
+				_heldCost = false;
+			}
 			// Values of 999 or more are left as they are; otherwise the reach follows the setting,
 			// and changes apply within half a second.
 			if (player.m_maxPlaceDistance < 999f && !Mathf.Approximately(player.m_maxPlaceDistance, _buildDistance.Value))
@@ -605,7 +613,15 @@ namespace NorroVia
 			}
 
 			if (_god.Value && !player.InGodMode())
+			{
 				player.SetGodMode(true);
+				_heldGod = true;
+			}
+			else if (!_god.Value && _heldGod)
+			{
+				player.SetGodMode(false);
+				_heldGod = false;
+			}
 
 			var inventory = player.GetInventory();
 			if (_tools.Value)
