@@ -859,253 +859,258 @@ namespace NorroVia;
                 yield break;
             }
             _busy = true;
-
-            // The connected building: touching pieces, walking outwards from the one under the cursor.
-            HashSet<Piece> building = new HashSet<Piece> { first };
-            Queue<Piece> queue = new Queue<Piece>();
-            queue.Enqueue(first);
-            // OverlapBoxNonAlloc fills at most 128 colliders per piece.
-            Collider[] hits = new Collider[128];
-            int mask = LayerMask.GetMask("piece", "piece_nonsolid");
-            int spread = 0;
-            // At most 20000 pieces are gathered, and the search waits a frame after every 150.
-            while (queue.Count > 0 && building.Count < 20000)
+            try
             {
-                Piece current = queue.Dequeue();
-                if (current == null)
+                // The connected building: touching pieces, walking outwards from the one under the cursor.
+                HashSet<Piece> building = new HashSet<Piece> { first };
+                Queue<Piece> queue = new Queue<Piece>();
+                queue.Enqueue(first);
+                // OverlapBoxNonAlloc fills at most 128 colliders per piece.
+                Collider[] hits = new Collider[128];
+                int mask = LayerMask.GetMask("piece", "piece_nonsolid");
+                int spread = 0;
+                // At most 20000 pieces are gathered, and the search waits a frame after every 150.
+                while (queue.Count > 0 && building.Count < 20000)
                 {
-                    continue;
-                }
-                Bounds box = BoundsOf(current);
-                // The box is grown by 10 cm so pieces that only touch are found.
-                int count = Physics.OverlapBoxNonAlloc(box.center, box.extents + Vector3.one * 0.1f, hits, Quaternion.identity, mask);
-                for (int i = 0; i < count; i++)
-                {
-                    Piece other = hits[i] != null ? hits[i].GetComponentInParent<Piece>() : null;
-                    // Only player-placed pieces join, each once, since HashSet.Add returns false
-                    // for one already in.
-                    if (other != null && other.IsPlacedByPlayer() && building.Add(other))
-                    {
-                        queue.Enqueue(other);
-                    }
-                }
-                if (++spread % 150 == 0)
-                {
-                    yield return null;
-                }
-            }
-            // The source side of each line: that of the aimed piece, or of the player
-            // when the piece sits on the line.
-            List<Line> mirrorLines = ActiveLines.ToList();
-            float[] sign = new float[mirrorLines.Count];
-            for (int index = 0; index < mirrorLines.Count; index++)
-            {
-                float side = mirrorLines[index].Side(first.transform.position);
-                // A piece within 5 cm of a line has no side, so the player's side is used instead.
-                // With neither, nothing is copied.
-                if (Mathf.Abs(side) < 0.05f)
-                {
-                    side = mirrorLines[index].Side(player.transform.position);
-                }
-                if (Mathf.Abs(side) < 0.05f)
-                {
-                    // _busy is released on every exit; otherwise the key would no longer start a
-                    // copy.
-                    _busy = false;
-                    Say(player, "Aim at a piece on the side you want to copy");
-                    yield break;
-                }
-                sign[index] = Mathf.Sign(side);
-            }
-            bool OnSource(Piece p)
-            {
-                if (p == null)
-                {
-                    return false;
-                }
-                Vector3 at = p.transform.position;
-                for (int index = 0; index < mirrorLines.Count; index++)
-                {
-                    // A piece counts as source unless it lies 5 cm or more on the far side of some
-                    // line, so pieces on a line are never cleared. With two lines, the source is
-                    // one quarter.
-                    if (mirrorLines[index].Side(at) * sign[index] <= -0.05f)
-                    {
-                        return false;
-                    }
-                }
-                return true;
-            }
-            bool OnMirror(Piece p)
-            {
-                if (p == null)
-                {
-                    return false;
-                }
-                Vector3 at = p.transform.position;
-                for (int index = 0; index < mirrorLines.Count; index++)
-                {
-                    // The opposite of OnSource for any existing piece: on the far side of at least
-                    // one line, i.e. the other side or the other three quarters.
-                    if (mirrorLines[index].Side(at) * sign[index] <= -0.05f)
-                    {
-                        return true;
-                    }
-                }
-                return false;
-            }
-            // The connected pieces on the source side are what gets copied.
-            List<Piece> sourcePieces = building.Where(OnSource).ToList();
-            // The area to clear: the images of the corners of the source pieces' bounds,
-            // plus half a metre each way.
-            Bounds area = default;
-            bool empty = true;
-            foreach (Piece piece in sourcePieces)
-            {
-                Bounds box = BoundsOf(piece);
-                for (int corner = 0; corner < 8; corner++)
-                {
-                    Vector3 point = new Vector3(
-                        (corner & 1) == 0 ? box.min.x : box.max.x,
-                        (corner & 2) == 0 ? box.min.y : box.max.y,
-                        (corner & 4) == 0 ? box.min.z : box.max.z);
-                    foreach (Placement image in Images(new Placement { Name = "", Pos = point, Rot = Quaternion.identity }, placesOnly: true))
-                    {
-                        if (empty)
-                        {
-                            area = new Bounds(image.Pos, Vector3.zero);
-                            empty = false;
-                        }
-                        else
-                        {
-                            area.Encapsulate(image.Pos);
-                        }
-                    }
-                }
-            }
-            // Expand adds to the size, so 1 m here is half a metre each way.
-            area.Expand(new Vector3(1f, 1f, 1f));
-            // Everything on the mirror's side is cleared away: the connected part of the building,
-            // and any player placed piece on the mirror's side within the area, connected or not.
-            HashSet<Piece> doomed = new HashSet<Piece>(building.Where(OnMirror));
-            if (!empty)
-            {
-                foreach (Piece piece in Piece.s_allPieces)
-                {
-                    if (piece != null && piece.IsPlacedByPlayer() && OnMirror(piece) && area.Contains(piece.transform.position))
-                    {
-                        doomed.Add(piece);
-                    }
-                }
-            }
-            int cleared = 0;
-            foreach (Piece piece in doomed.ToList())
-            {
-                if (piece == null)
-                {
-                    continue;
-                }
-                // Mirroring is set so the Remove prefix does not mirror these removals back onto
-                // the source side.
-                Mirroring = true;
-                try
-                {
-                    // Pieces without wear and tear are destroyed directly.
-                    WearNTear wear = piece.GetComponent<WearNTear>();
-                    if (wear != null)
-                    {
-                        wear.Remove(true);
-                    }
-                    else
-                    {
-                        ZNetScene.instance.Destroy(piece.gameObject);
-                    }
-                }
-                finally
-                {
-                    Mirroring = false;
-                }
-                // Waiting a frame after every 60 removals, and after every 40 placements below,
-                // spreads a large building over many frames.
-                if (++cleared % 60 == 0)
-                {
-                    yield return null;
-                }
-            }
-            yield return null;
-            // An index of all placed pieces by cell, to find those already standing
-            // at an image's spot without scanning every piece for each image.
-            Dictionary<Vector3Int, List<Piece>> byCell = new Dictionary<Vector3Int, List<Piece>>();
-            // Built once after clearing; pieces placed during the copy are not added to it.
-            foreach (Piece piece in Piece.s_allPieces)
-            {
-                if (piece == null)
-                {
-                    continue;
-                }
-                Vector3Int cell = Cell(piece.transform.position);
-                if (!byCell.TryGetValue(cell, out List<Piece> pieces))
-                {
-                    byCell[cell] = pieces = new List<Piece>();
-                }
-                pieces.Add(piece);
-            }
-            // Every piece goes to every mirrored quarter (four with two lines);
-            // a spot that already has its own piece is left as it is.
-            int copied = 0;
-            int kept = 0;
-            foreach (Piece piece in sourcePieces)
-            {
-                if (piece == null)
-                {
-                    continue;
-                }
-                Placement source = new Placement
-                {
-                    Name = Utils.GetPrefabName(piece.gameObject),
-                    Pos = piece.transform.position,
-                    Rot = piece.transform.rotation
-                };
-                foreach (Placement target in Images(source))
-                {
-                    // kept counts images left alone because the same piece already stands there.
-                    if (HasTwin(byCell, target.Name, target.Pos, target.Rot))
-                    {
-                        kept++;
-                        continue;
-                    }
-                    Piece image = PieceOf(target.Name);
-                    // An image whose prefab cannot be found is skipped.
-                    if (image == null)
+                    Piece current = queue.Dequeue();
+                    if (current == null)
                     {
                         continue;
                     }
-                    // Without Mirroring set, the PlacePiece postfix would place the images of each
-                    // copied piece a second time; the iron cores are copied with the building, so
-                    // they are paused as for a paste.
-                    Mirroring = true;
-                    bool wasPaused = IronCores.Paused;
-                    IronCores.Paused = true;
-                    try
+                    Bounds box = BoundsOf(current);
+                    // The box is grown by 10 cm so pieces that only touch are found.
+                    int count = Physics.OverlapBoxNonAlloc(box.center, box.extents + Vector3.one * 0.1f, hits, Quaternion.identity, mask);
+                    for (int i = 0; i < count; i++)
                     {
-                        player.PlacePiece(image, target.Pos, target.Rot, false, false);
+                        Piece other = hits[i] != null ? hits[i].GetComponentInParent<Piece>() : null;
+                        // Only player-placed pieces join, each once, since HashSet.Add returns false
+                        // for one already in.
+                        if (other != null && other.IsPlacedByPlayer() && building.Add(other))
+                        {
+                            queue.Enqueue(other);
+                        }
                     }
-                    finally
-                    {
-                        Mirroring = false;
-                        IronCores.Paused = wasPaused;
-                    }
-                    if (++copied % 40 == 0)
+                    if (++spread % 150 == 0)
                     {
                         yield return null;
                     }
                 }
+                // The source side of each line: that of the aimed piece, or of the player
+                // when the piece sits on the line.
+                List<Line> mirrorLines = ActiveLines.ToList();
+                float[] sign = new float[mirrorLines.Count];
+                for (int index = 0; index < mirrorLines.Count; index++)
+                {
+                    float side = mirrorLines[index].Side(first.transform.position);
+                    // A piece within 5 cm of a line has no side, so the player's side is used instead.
+                    // With neither, nothing is copied.
+                    if (Mathf.Abs(side) < 0.05f)
+                    {
+                        side = mirrorLines[index].Side(player.transform.position);
+                    }
+                    if (Mathf.Abs(side) < 0.05f)
+                    {
+                        // _busy is released on every exit; otherwise the key would no longer start a
+                        // copy.
+                        _busy = false;
+                        Say(player, "Aim at a piece on the side you want to copy");
+                        yield break;
+                    }
+                    sign[index] = Mathf.Sign(side);
+                }
+                bool OnSource(Piece p)
+                {
+                    if (p == null)
+                    {
+                        return false;
+                    }
+                    Vector3 at = p.transform.position;
+                    for (int index = 0; index < mirrorLines.Count; index++)
+                    {
+                        // A piece counts as source unless it lies 5 cm or more on the far side of some
+                        // line, so pieces on a line are never cleared. With two lines, the source is
+                        // one quarter.
+                        if (mirrorLines[index].Side(at) * sign[index] <= -0.05f)
+                        {
+                            return false;
+                        }
+                    }
+                    return true;
+                }
+                bool OnMirror(Piece p)
+                {
+                    if (p == null)
+                    {
+                        return false;
+                    }
+                    Vector3 at = p.transform.position;
+                    for (int index = 0; index < mirrorLines.Count; index++)
+                    {
+                        // The opposite of OnSource for any existing piece: on the far side of at least
+                        // one line, i.e. the other side or the other three quarters.
+                        if (mirrorLines[index].Side(at) * sign[index] <= -0.05f)
+                        {
+                            return true;
+                        }
+                    }
+                    return false;
+                }
+                // The connected pieces on the source side are what gets copied.
+                List<Piece> sourcePieces = building.Where(OnSource).ToList();
+                // The area to clear: the images of the corners of the source pieces' bounds,
+                // plus half a metre each way.
+                Bounds area = default;
+                bool empty = true;
+                foreach (Piece piece in sourcePieces)
+                {
+                    Bounds box = BoundsOf(piece);
+                    for (int corner = 0; corner < 8; corner++)
+                    {
+                        Vector3 point = new Vector3(
+                            (corner & 1) == 0 ? box.min.x : box.max.x,
+                            (corner & 2) == 0 ? box.min.y : box.max.y,
+                            (corner & 4) == 0 ? box.min.z : box.max.z);
+                        foreach (Placement image in Images(new Placement { Name = "", Pos = point, Rot = Quaternion.identity }, placesOnly: true))
+                        {
+                            if (empty)
+                            {
+                                area = new Bounds(image.Pos, Vector3.zero);
+                                empty = false;
+                            }
+                            else
+                            {
+                                area.Encapsulate(image.Pos);
+                            }
+                        }
+                    }
+                }
+                // Expand adds to the size, so 1 m here is half a metre each way.
+                area.Expand(new Vector3(1f, 1f, 1f));
+                // Everything on the mirror's side is cleared away: the connected part of the building,
+                // and any player placed piece on the mirror's side within the area, connected or not.
+                HashSet<Piece> doomed = new HashSet<Piece>(building.Where(OnMirror));
+                if (!empty)
+                {
+                    foreach (Piece piece in Piece.s_allPieces)
+                    {
+                        if (piece != null && piece.IsPlacedByPlayer() && OnMirror(piece) && area.Contains(piece.transform.position))
+                        {
+                            doomed.Add(piece);
+                        }
+                    }
+                }
+                int cleared = 0;
+                foreach (Piece piece in doomed.ToList())
+                {
+                    if (piece == null)
+                    {
+                        continue;
+                    }
+                    // Mirroring is set so the Remove prefix does not mirror these removals back onto
+                    // the source side.
+                    Mirroring = true;
+                    try
+                    {
+                        // Pieces without wear and tear are destroyed directly.
+                        WearNTear wear = piece.GetComponent<WearNTear>();
+                        if (wear != null)
+                        {
+                            wear.Remove(true);
+                        }
+                        else
+                        {
+                            ZNetScene.instance.Destroy(piece.gameObject);
+                        }
+                    }
+                    finally
+                    {
+                        Mirroring = false;
+                    }
+                    // Waiting a frame after every 60 removals, and after every 40 placements below,
+                    // spreads a large building over many frames.
+                    if (++cleared % 60 == 0)
+                    {
+                        yield return null;
+                    }
+                }
+                yield return null;
+                // An index of all placed pieces by cell, to find those already standing
+                // at an image's spot without scanning every piece for each image.
+                Dictionary<Vector3Int, List<Piece>> byCell = new Dictionary<Vector3Int, List<Piece>>();
+                // Built once after clearing; pieces placed during the copy are not added to it.
+                foreach (Piece piece in Piece.s_allPieces)
+                {
+                    if (piece == null)
+                    {
+                        continue;
+                    }
+                    Vector3Int cell = Cell(piece.transform.position);
+                    if (!byCell.TryGetValue(cell, out List<Piece> pieces))
+                    {
+                        byCell[cell] = pieces = new List<Piece>();
+                    }
+                    pieces.Add(piece);
+                }
+                // Every piece goes to every mirrored quarter (four with two lines);
+                // a spot that already has its own piece is left as it is.
+                int copied = 0;
+                int kept = 0;
+                foreach (Piece piece in sourcePieces)
+                {
+                    if (piece == null)
+                    {
+                        continue;
+                    }
+                    Placement source = new Placement
+                    {
+                        Name = Utils.GetPrefabName(piece.gameObject),
+                        Pos = piece.transform.position,
+                        Rot = piece.transform.rotation
+                    };
+                    foreach (Placement target in Images(source))
+                    {
+                        // kept counts images left alone because the same piece already stands there.
+                        if (HasTwin(byCell, target.Name, target.Pos, target.Rot))
+                        {
+                            kept++;
+                            continue;
+                        }
+                        Piece image = PieceOf(target.Name);
+                        // An image whose prefab cannot be found is skipped.
+                        if (image == null)
+                        {
+                            continue;
+                        }
+                        // Without Mirroring set, the PlacePiece postfix would place the images of each
+                        // copied piece a second time; the iron cores are copied with the building, so
+                        // they are paused as for a paste.
+                        Mirroring = true;
+                        bool wasPaused = IronCores.Paused;
+                        IronCores.Paused = true;
+                        try
+                        {
+                            player.PlacePiece(image, target.Pos, target.Rot, false, false);
+                        }
+                        finally
+                        {
+                            Mirroring = false;
+                            IronCores.Paused = wasPaused;
+                        }
+                        if (++copied % 40 == 0)
+                        {
+                            yield return null;
+                        }
+                    }
+                }
+                Say(player, string.Format("Copied {0} pieces to {1} (cleared {2} there first; {3} in the building)",
+                    copied,
+                    mirrorLines.Count == 2 ? "the other three quarters" : "the other side",
+                    cleared,
+                    building.Count));
             }
-            _busy = false;
-            Say(player, string.Format("Copied {0} pieces to {1} (cleared {2} there first; {3} in the building)",
-                copied,
-                mirrorLines.Count == 2 ? "the other three quarters" : "the other side",
-                cleared,
-                building.Count));
+            finally
+            {
+                _busy = false;
+            }
         }
     }
