@@ -147,6 +147,13 @@ public class MirrorTests : IDisposable
         Assert.Equal(1, BuildInput.Count("woodiron_beam", -3, 38, 4));
         Assert.Equal(1, BuildInput.Count("woodiron_beam", 3, 38, 4));
         Assert.Equal(8, Host.Placed().Count);
+        // Clearing the lines while a copy runs leaves it whole.
+        for (int k = 1; k <= 40; k++) Host.Place("woodwall", new Vector3(5, 36, 4 + 0.2f * k));
+        BuildInput.Look(3, 37, 4);
+        BuildInput.Key(KeyCode.N, KeyCode.LeftShift);
+        BuildInput.Key(KeyCode.N, KeyCode.LeftControl);
+        Host.Run(0.5f);
+        Assert.Equal(1, BuildInput.Count("woodwall", -5, 36, 12));
         Assert.Empty(EngineLoop.Errors);
     }
 }

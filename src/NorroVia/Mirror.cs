@@ -488,7 +488,8 @@ namespace NorroVia;
             // Called before the early return, so the lines disappear as soon as the hammer is put
             // away or the setting is off.
             ShowLines(hammer);
-            if (!hammer || Typing())
+            // While a copy runs, its lines stay as they are, so no key is taken.
+            if (!hammer || Typing() || _busy)
             {
                 return;
             }
