@@ -114,8 +114,8 @@ namespace DrabeDex
             });
             _window.Search = box;
             // Counts over all materials, whatever the search.
-            int short_ = _materials.Count(l => l.Missing > 0);
-            Windows.Place(Windows.Text(_window.Panel, _materials.Count == 0 ? "" : short_ == 0 ? "You have everything" : $"Short of {short_} of {_materials.Count} materials", 20, short_ == 0 ? Green : Red, TextAlignmentOptions.Right).rectTransform, 384f, 104f, 472f, 30f);
+            int shortOf = _materials.Count(l => l.Missing > 0);
+            Windows.Place(Windows.Text(_window.Panel, _materials.Count == 0 ? "" : shortOf == 0 ? "You have everything" : $"Short of {shortOf} of {_materials.Count} materials", 20, shortOf == 0 ? Green : Red, TextAlignmentOptions.Right).rectTransform, 384f, 104f, 472f, 30f);
 
             RectTransform header = Windows.Rect("Header", _window.Panel);
             Windows.Place(header, 24f, HeaderY, _window.RowWidth, 32f);
@@ -155,7 +155,7 @@ namespace DrabeDex
         {
             // Right-aligned columns. With a row width of 800, Total (1) sits at 458 and Missing
             // (3) at 678.
-            return _window.RowWidth - (4 - i) * ColumnWidth - 12f;
+            return _window.RowWidth - (Titles.Length - i) * ColumnWidth - 12f;
         }
 
         /// <summary>
@@ -220,7 +220,7 @@ namespace DrabeDex
             // Pieces have no Have or Missing, so those sorts order pieces by Amount.
             Func<Line, int> key = _sort == Column.Have ? (l => material ? l.Have : l.Amount)
                 : _sort == Column.Missing ? (l => material ? l.Missing : l.Amount)
-                : (Func<Line, int>)(l => l.Amount);
+                : l => l.Amount;
 
             if (_sort == Column.Name)
                 return _descending ? lines.OrderByDescending(l => l.Name, StringComparer.OrdinalIgnoreCase) : lines.OrderBy(l => l.Name, StringComparer.OrdinalIgnoreCase);
@@ -230,7 +230,7 @@ namespace DrabeDex
         }
 
         private static string _query = "";
-        private static readonly TextMeshProUGUI[] Headers = new TextMeshProUGUI[4];
+        private static readonly TextMeshProUGUI[] Headers = new TextMeshProUGUI[Titles.Length];
 
         private static void Fill()
         {
@@ -289,23 +289,23 @@ namespace DrabeDex
 
             for (int i = 0; i < lines.Count; i++)
             {
-                Line line2 = lines[i];
+                Line entry = lines[i];
                 RectTransform row = Windows.Rect("Row", _window.Content);
                 Windows.Place(row, 0f, y, width, RowHeight);
                 row.gameObject.AddComponent<Image>().color = (i % 2) == 0 ? Windows.RowEven : Windows.RowOdd;
 
-                if (line2.Icon != null)
-                    Windows.Picture(row, line2.Icon, 10f, 4f, 32f, 32f);
+                if (entry.Icon != null)
+                    Windows.Picture(row, entry.Icon, 10f, 4f, 32f, 32f);
 
-                Windows.Place(Windows.Text(row, line2.Name, 20f, Windows.Body, TextAlignmentOptions.Left).rectTransform, 52f, 6f, NameWidth(), 28f);
-                Windows.Place(Windows.Text(row, Number(line2.Amount), 20f, Windows.Body, TextAlignmentOptions.Right).rectTransform, ColumnX((int)Column.Total), 6f, ColumnWidth, 28f);
+                Windows.Place(Windows.Text(row, entry.Name, 20f, Windows.Body, TextAlignmentOptions.Left).rectTransform, 52f, 6f, NameWidth(), 28f);
+                Windows.Place(Windows.Text(row, Number(entry.Amount), 20f, Windows.Body, TextAlignmentOptions.Right).rectTransform, ColumnX((int)Column.Total), 6f, ColumnWidth, 28f);
 
                 if (material)
                 {
                     // Covered means Have is at least Amount.
-                    bool covered = line2.Missing == 0;
-                    Windows.Place(Windows.Text(row, Number(line2.Have), 20f, covered ? Green : Red, TextAlignmentOptions.Right).rectTransform, ColumnX((int)Column.Have), 6f, ColumnWidth, 28f);
-                    Windows.Place(Windows.Text(row, covered ? "-" : Number(line2.Missing), 20f, covered ? Windows.Dim : Red, TextAlignmentOptions.Right).rectTransform, ColumnX((int)Column.Missing), 6f, ColumnWidth, 28f);
+                    bool covered = entry.Missing == 0;
+                    Windows.Place(Windows.Text(row, Number(entry.Have), 20f, covered ? Green : Red, TextAlignmentOptions.Right).rectTransform, ColumnX((int)Column.Have), 6f, ColumnWidth, 28f);
+                    Windows.Place(Windows.Text(row, covered ? "-" : Number(entry.Missing), 20f, covered ? Windows.Dim : Red, TextAlignmentOptions.Right).rectTransform, ColumnX((int)Column.Missing), 6f, ColumnWidth, 28f);
                 }
 
                 y += RowHeight;
