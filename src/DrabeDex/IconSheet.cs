@@ -148,12 +148,12 @@ namespace DrabeDex
 
                         // Samples at pixel centres, with v flipped so that py 0 reads the top of
                         // the item art.
-                        Color under1 = source.GetPixelBilinear((px + 0.5f) / badge, 1f - (py + 0.5f) / badge);
+                        Color art = source.GetPixelBilinear((px + 0.5f) / badge, 1f - (py + 0.5f) / badge);
                         // Pixel arrays run bottom-up, so y 0 maps to the cell's last array row.
                         int k = (Cell - 1 - y) * Cell + x;
                         // The sheet pixel stays on top; the item art shows only through its
                         // transparent parts.
-                        pixels[k] = Over(pixels[k], under1);
+                        pixels[k] = Over(pixels[k], art);
                     }
 
                     // The readable copy is only needed for this composite.

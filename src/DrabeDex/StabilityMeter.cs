@@ -529,9 +529,9 @@ namespace DrabeDex
                         // Blends horizontal into vertical loss by steepness: straight down (dir.y
                         // = -1) gives acos(0)/(pi/2) = 1, i.e. pure vertical loss; a nearly level
                         // direction gives close to 0.
-                        float ninety = Mathf.Acos(1f - Mathf.Abs(dir.y)) / 1.57079633f;
+                        float steepness = Mathf.Acos(1f - Mathf.Abs(dir.y)) / (Mathf.PI * 0.5f);
                         g.LinkPieces.Add(other);
-                        g.LinkFactors.Add(1f - Mathf.Lerp(horizontal, vertical, ninety) * dv);
+                        g.LinkFactors.Add(1f - Mathf.Lerp(horizontal, vertical, steepness) * dv);
                     }
                     // RestPieces and supports are appended together, so indices in Pairs address
                     // both lists alike.
