@@ -29,7 +29,7 @@ namespace NorroVia
             string path = config.ConfigFilePath;
             // Plain text search of the config file for a line starting "Weather = ", done before
             // binding so it shows whether the entry was already saved.
-            bool eraser = File.Exists(path) && File.ReadAllText(path).Contains("\nWeather = ");
+            bool weatherSaved = File.Exists(path) && File.ReadAllText(path).Contains("\nWeather = ");
             var rainless = config.Bind(section, "No rain", true, new ConfigDescription(
                 "Replaced by Weather.", null,
                 new ConfigurationManagerAttributes { Browsable = false }));
@@ -42,7 +42,7 @@ namespace NorroVia
                 new ConfigurationManagerAttributes { CustomDrawer = Draw }));
             // Only an old file with "No rain = false" and no Weather line switches to Natural. A
             // fresh file keeps the default of true and stays Clear.
-            if (!eraser && !rainless.Value)
+            if (!weatherSaved && !rainless.Value)
                 Choice.Value = "";
         }
 
