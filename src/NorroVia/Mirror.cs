@@ -510,11 +510,7 @@ namespace NorroVia;
                     Say(player, string.Format("Set a mirror line first: {0} on two points", PointKey.Value));
                     return;
                 }
-                // One copy runs at a time; presses while it runs do nothing.
-                if (!_busy)
-                {
-                    StartCoroutine(MirrorBuilding(player));
-                }
+                StartCoroutine(MirrorBuilding(player));
                 return;
             }
             // Alt+N sets the second line (across the first); N sets the first one.
@@ -545,15 +541,15 @@ namespace NorroVia;
             // closest to where the player looks.
             if (building != null && building.IsPlacedByPlayer())
             {
-                Vector3 towardPlayer = GameCamera.instance.transform.forward;
-                towardPlayer.y = 0f;
+                Vector3 look = GameCamera.instance.transform.forward;
+                look.y = 0f;
                 Vector3 right = building.transform.right;
                 right.y = 0f;
                 Vector3 forward = building.transform.forward;
                 forward.y = 0f;
                 // The line runs along whichever of the piece's flattened right and forward lies
                 // closer to parallel with the camera's flattened look direction.
-                Vector3 axis = Mathf.Abs(Vector3.Dot(right.normalized, towardPlayer.normalized)) > Mathf.Abs(Vector3.Dot(forward.normalized, towardPlayer.normalized))
+                Vector3 axis = Mathf.Abs(Vector3.Dot(right.normalized, look.normalized)) > Mathf.Abs(Vector3.Dot(forward.normalized, look.normalized))
                     ? right : forward;
                 // A tilted piece can have almost no horizontal part along the chosen axis; world
                 // forward is used then.
@@ -577,9 +573,9 @@ namespace NorroVia;
                 float offset = 0f;
                 Snaps.Clear();
                 building.GetSnapPoints(Snaps);
-                foreach (Transform point2 in Snaps)
+                foreach (Transform snap in Snaps)
                 {
-                    float side = Vector3.Dot(point2.position - middle, normal);
+                    float side = Vector3.Dot(snap.position - middle, normal);
                     if (Mathf.Abs(side - reach) < Mathf.Abs(offset - reach))
                     {
                         offset = side;
@@ -683,7 +679,7 @@ namespace NorroVia;
 
         private void ShowLines(bool hammer)
         {
-            for (int index = 0; index < 2; index++)
+            for (int index = 0; index < Lines.Length; index++)
             {
                 Line line = Lines[index];
                 // While a line is being set, its post stands at the first point, even if an older
@@ -853,8 +849,7 @@ namespace NorroVia;
 
         private System.Collections.IEnumerator MirrorBuilding(Player player)
         {
-            Piece first;
-            if (!Aim(out Vector3 aim, out first, snapToPoints: true) || first == null || !first.IsPlacedByPlayer())
+            if (!Aim(out _, out Piece first, snapToPoints: true) || first == null || !first.IsPlacedByPlayer())
             {
                 Say(player, "Aim at a piece of the building to mirror");
                 yield break;
@@ -911,9 +906,6 @@ namespace NorroVia;
                     }
                     if (Mathf.Abs(side) < 0.05f)
                     {
-                        // _busy is released on every exit; otherwise the key would no longer start a
-                        // copy.
-                        _busy = false;
                         Say(player, "Aim at a piece on the side you want to copy");
                         yield break;
                     }
@@ -986,7 +978,7 @@ namespace NorroVia;
                     }
                 }
                 // Expand adds to the size, so 1 m here is half a metre each way.
-                area.Expand(new Vector3(1f, 1f, 1f));
+                area.Expand(Vector3.one);
                 // Everything on the mirror's side is cleared away: the connected part of the building,
                 // and any player placed piece on the mirror's side within the area, connected or not.
                 HashSet<Piece> doomed = new HashSet<Piece>(building.Where(OnMirror));
