@@ -46,12 +46,12 @@ namespace NorroVia
         /// Harmony calls this after the method whether or not it threw; __exception is null when it
         /// did not.
         /// </summary>
-        private static System.Exception Caught(System.Exception __exception, MethodBase __originalMethod)
+        private static Exception Caught(Exception __exception, MethodBase __originalMethod)
         {
             if (__exception != null && _logged < 12)
             {
                 _logged++;
-                _log?.LogWarning("Error in " + (__originalMethod?.DeclaringType?.Name) + "." + __originalMethod?.Name + ": " + __exception);
+                _log?.LogWarning("Error in " + __originalMethod?.DeclaringType?.Name + "." + __originalMethod?.Name + ": " + __exception);
                 // The build state is written only with the first warning.
                 if (_logged == 1) _log?.LogWarning(State());
             }

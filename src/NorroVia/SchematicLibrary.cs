@@ -35,35 +35,35 @@ namespace NorroVia
             Schematic s = new Schematic { File = file, Name = Path.GetFileNameWithoutExtension(file) };
             foreach (string raw in File.ReadLines(file))
             {
-                string s2 = raw.Trim();
-                if (s2.Length == 0 || s2[0] == '#') continue;
+                string line = raw.Trim();
+                if (line.Length == 0 || line[0] == '#') continue;
                 // Lines without ';' are name=value headers, lines with ';' are pieces.
-                if (s2.IndexOf(';') < 0)
+                if (line.IndexOf(';') < 0)
                 {
-                    int eq = s2.IndexOf('=');
+                    int eq = line.IndexOf('=');
                     if (eq <= 0) continue;
-                    string key = s2.Substring(0, eq).Trim(), val = s2.Substring(eq + 1).Trim();
+                    string key = line.Substring(0, eq).Trim(), val = line.Substring(eq + 1).Trim();
                     if (key == "name" && val.Length > 0) s.Name = val;
                     else if (key == "saved") s.Saved = val;
                     else if (key == "pieces") int.TryParse(val, NumberStyles.Integer, Inv, out s.Count);
                     else if (key == "ground") s.Ground = P(val);
                     else if (key == "size")
                     {
-                        string[] z = val.Split(' ');
-                        if (z.Length == 3) s.Size = new Vector3(P(z[0]), P(z[1]), P(z[2]));
+                        string[] sizes = val.Split(' ');
+                        if (sizes.Length == 3) s.Size = new Vector3(P(sizes[0]), P(sizes[1]), P(sizes[2]));
                     }
                 }
                 else
                 {
                     if (!pieces) break; // the list only needs the beginning. The pieces are read again to paste.
-                    string[] p = s2.Split(';');
+                    string[] fields = line.Split(';');
                     // Lines with fewer than eight fields or no prefab name are skipped.
-                    if (p.Length < 8 || p[0].Length == 0) continue;
-                    Quaternion q = new Quaternion(P(p[4]), P(p[5]), P(p[6]), P(p[7]));
+                    if (fields.Length < 8 || fields[0].Length == 0) continue;
+                    Quaternion q = new Quaternion(P(fields[4]), P(fields[5]), P(fields[6]), P(fields[7]));
                     s.Pieces.Add(new Entry
                     {
-                        Prefab = p[0],
-                        Pos = new Vector3(P(p[1]), P(p[2]), P(p[3])),
+                        Prefab = fields[0],
+                        Pos = new Vector3(P(fields[1]), P(fields[2]), P(fields[3])),
                         Rot = (q.x == 0 && q.y == 0 && q.z == 0 && q.w == 0) ? Quaternion.identity : q.normalized,
                     });
                 }

@@ -407,11 +407,11 @@ namespace NorroVia
                         player.PlacePiece(piece, at, facing, false, false);
                         // The piece just placed is the last one in the game's list; kept to undo the paste.
                         List<Piece> placedPieces = Piece.s_allPieces;
-                        Piece thePiece = placedPieces.Count > 0 ? placedPieces[placedPieces.Count - 1] : null;
+                        Piece last = placedPieces.Count > 0 ? placedPieces[placedPieces.Count - 1] : null;
                         // The name check keeps a different last piece out of the undo list when
                         // this placement did not add one.
-                        if (thePiece != null && Utils.GetPrefabName(thePiece.gameObject) == e.Prefab)
-                            LastPaste.Add(thePiece);
+                        if (last != null && Utils.GetPrefabName(last.gameObject) == e.Prefab)
+                            LastPaste.Add(last);
                     }
                     finally { Mirror.Mirroring = wasMirroring; piece.m_placeEffect = effect; }
                     if (++placed % PastePerFrame == 0) yield return null; // spread it over frames, so a big one does not show as a stuck screen
